@@ -407,6 +407,23 @@ namespace PatchUtil
             return new Uri(serverUri + inventoryFileName);
         }
 
+        public static Uri getPatchInventoryUriFromFile(EPatchType a_patchType, EPatchTarget patchTarget, string a_baseDir)
+        {
+            string serverUri = getPatchServerUriFromFile(a_patchType, false, a_baseDir);
+            string inventoryFileName = getPatchInventoryFileName(a_patchType);
+            return new Uri(serverUri + inventoryFileName);
+        }
+
+        /// <summary>
+        /// Like getPatchServerUriForType, with the server read from PatchTarget.dll in a_baseDir's
+        /// Bin32; no caller sets the flag.
+        /// </summary>
+        public static string getPatchServerUriFromFile(EPatchType a_patchType, bool a_bFlag, string a_baseDir)
+        {
+            string str = getPatchTypeString(a_patchType) + '/';
+            return (getPatchServerFromFile(a_baseDir) + str);
+        }
+
         public static string getPatchServerUriForType(EPatchType a_patchType, EPatchTarget patchTarget)
         {
             string str = getPatchTypeString(a_patchType) + '/';
@@ -517,14 +534,18 @@ namespace PatchUtil
 
         public static string getRelPath(string a_fullPath, string a_baseDirPathToStrip)
         {
+            // Paths the runtime returns use its own separator ('/' under Mono): compare both in
+            // that form. On Windows this changes nothing.
+            a_fullPath = a_fullPath.Replace('\\', Path.DirectorySeparatorChar);
+            a_baseDirPathToStrip = a_baseDirPathToStrip.Replace('\\', Path.DirectorySeparatorChar);
             string str2 = endPathWithSlash(a_baseDirPathToStrip);
             if (str2.Contains(@"\\"))
             {
-                str2.Replace(@"\\", @"\");
+                str2 = str2.Replace(@"\\", @"\");
             }
             if (a_fullPath.Contains(@"\\"))
             {
-                a_fullPath.Replace(@"\\", @"\");
+                a_fullPath = a_fullPath.Replace(@"\\", @"\");
             }
             if (!a_fullPath.StartsWith(str2))
             {

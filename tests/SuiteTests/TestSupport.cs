@@ -1,0 +1,115 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using PatchUtil;
+using Xunit;
+
+// The code under test keeps state in statics and in the process's current directory.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SuiteTests
+{
+    /// <summary>A temporary game folder: Root\Game\Bin32, deleted on Dispose.</summary>
+    public sealed class TempGame : IDisposable
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "suite_" + Guid.NewGuid().ToString("N"));
+        public string Game { get { return Path.Combine(Root, "Game"); } }
+        public string Bin32 { get { return Path.Combine(Game, "Bin32"); } }
+        private readonly string m_oldDir = Directory.GetCurrentDirectory();
+
+        public TempGame()
+        {
+            Directory.CreateDirectory(Bin32);
+        }
+
+        /// <summary>Copies the named built files from the test's output folder into Bin32.</summary>
+        public TempGame WithBin(params string[] a_names)
+        {
+            foreach (string name in a_names)
+            {
+                File.Copy(Path.Combine(TestSupport.OutDir, name), Path.Combine(Bin32, name), true);
+            }
+            return this;
+        }
+
+        public void Dispose()
+        {
+            Directory.SetCurrentDirectory(m_oldDir);
+            foreach (string f in Directory.GetFiles(Root, "*", SearchOption.AllDirectories))
+            {
+                File.SetAttributes(f, FileAttributes.Normal);
+            }
+            Directory.Delete(Root, true);
+        }
+    }
+
+    public static class TestSupport
+    {
+        public static readonly string OutDir = Path.GetDirectoryName(typeof(TestSupport).Assembly.Location);
+
+        /// <summary>
+        /// Answers the next CustomTextBox that opens, from any thread, by clicking the button
+        /// with the given caption; returns the box's text once answered.
+        /// </summary>
+        public static Func<string> AnswerBox(string a_button, int a_timeoutMs = 30000)
+        {
+            string seen = null;
+            var thread = new Thread(() =>
+            {
+                var until = DateTime.Now.AddMilliseconds(a_timeoutMs);
+                while (DateTime.Now < until)
+                {
+                    Form box = null;
+                    try { box = Application.OpenForms.OfType<CustomTextBox>().FirstOrDefault(f => f.Visible); }
+                    catch (InvalidOperationException) { }
+                    if (box != null)
+                    {
+                        box.Invoke((MethodInvoker)delegate
+                        {
+                            seen = string.Join("\n", AllControls(box).OfType<Label>().Select(l => l.Text));
+                            AllControls(box).OfType<Button>().First(b => b.Text == a_button).PerformClick();
+                        });
+                        return;
+                    }
+                    Thread.Sleep(100);
+                }
+            });
+            thread.IsBackground = true;
+            thread.Start();
+            return () => { thread.Join(a_timeoutMs); return seen; };
+        }
+
+        public static System.Collections.Generic.IEnumerable<Control> AllControls(Control a_parent)
+        {
+            foreach (Control c in a_parent.Controls)
+            {
+                yield return c;
+                foreach (Control inner in AllControls(c))
+                {
+                    yield return inner;
+                }
+            }
+        }
+
+        /// <summary>Runs a built exe under Mono in a_workDir and waits for it.</summary>
+        public static Process RunExe(string a_exe, string a_workDir, string a_args = "", bool a_wait = true)
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + a_exe + "\" " + a_args)
+            {
+                WorkingDirectory = a_workDir,
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            Process p = Process.Start(psi);
+            if (a_wait)
+            {
+                Assert.True(p.WaitForExit(60000), a_exe + " did not end");
+            }
+            return p;
+        }
+    }
+}
