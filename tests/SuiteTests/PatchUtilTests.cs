@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Threading.Tasks;
+using System.Threading;
 using PatchUtil;
 using Xunit;
 
@@ -131,9 +131,11 @@ namespace SuiteTests
                 Assert.True(Directory.Exists(chosen));
 
                 Directory.SetCurrentDirectory(game.Root);
-                var again = Task.Run(() => PatchUtilities.checkTempDirectory(EPatchTarget.eTestStage, false));
-                Assert.True(again.Wait(10000), "asked again");
-                Assert.Equal(chosen, again.Result);
+                string again = null;
+                var second = new Thread(() => again = PatchUtilities.checkTempDirectory(EPatchTarget.eTestStage, false));
+                second.Start();
+                Assert.True(second.Join(10000), "asked again");
+                Assert.Equal(chosen, again);
             }
         }
     }

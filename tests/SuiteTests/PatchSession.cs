@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Threading;
+using PatchUtil;
+
+namespace SuiteTests
+{
+    /// <summary>
+    /// Drives one PatchBot session the way the patcher windows do, inside its own AppDomain
+    /// (PatchBot and Downloader keep their state in statics).
+    /// </summary>
+    public class PatchSession : MarshalByRefObject
+    {
+        private readonly List<string> m_events = new List<string>();
+
+        public static T Create<T>(out AppDomain a_domain) where T : MarshalByRefObject
+        {
+            a_domain = AppDomain.CreateDomain("session" + Guid.NewGuid().ToString("N"), null,
+                new AppDomainSetup { ApplicationBase = TestSupport.OutDir });
+            return (T)a_domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
+        }
+
+        /// <summary>
+        /// Points this domain's web requests at the stand-in server and makes the temp folder
+        /// Root\JALTEVOUpdate, as the user's first answer would.
+        /// </summary>
+        public void Prepare(string a_bin32, int a_port)
+        {
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + a_port);
+            Directory.SetCurrentDirectory(a_bin32);
+            var answered = TestSupport.AnswerBox("Use Default");
+            PatchUtilities.checkTempDirectory(PatchUtilities.getPatchTargetFromFile(a_bin32), true);
+            answered();
+        }
+
+        /// <summary>
+        /// Runs initiatePatchProcess on a worker and answers each box in turn; a_failFile, when set,
+        /// is deleted as the swap starts, so that swapping it fails. Returns what the delegates saw.
+        /// </summary>
+        public string[] Run(EPatchType a_type, string[] a_boxAnswers, string a_failFile = null)
+        {
+            new Thread(() =>
+            {
+                foreach (string answer in a_boxAnswers)
+                {
+                    string text = TestSupport.AnswerBox(answer, 120000)();
+                    lock (m_events) m_events.Add("box: " + text);
+                }
+            }) { IsBackground = true }.Start();
+
+            var bot = new PatchBot.PatchBot(a_type, PatchUtilities.getPatchTargetFromFile(Directory.GetCurrentDirectory()));
+            PatchBot.PatchBot.bMainWindowOpen = true;
+            bot.onReadyToPatch = () => PatchBot.PatchBot.startPatching();
+            bot.onNotifyPatchComplete = message => add("complete: " + message);
+            bot.onQuitRequired = () => add("quit");
+            bot.patchProcessComplete = () => add("process complete");
+            bot.onStatusChanged = (type, status, message) =>
+            {
+                if (message == "Finalizing Patch" && a_failFile != null && File.Exists(a_failFile))
+                {
+                    File.Delete(a_failFile);
+                }
+            };
+            var worker = new Thread(bot.initiatePatchProcess);
+            worker.Start();
+            if (!worker.Join(180000))
+            {
+                add("timed out");
+            }
+            lock (m_events) return m_events.ToArray();
+        }
+
+        public void Launch()
+        {
+            PatchBot.PatchBot.launchExe();
+        }
+
+        private void add(string a_event)
+        {
+            lock (m_events) m_events.Add(a_event);
+        }
+    }
+}
