@@ -31,17 +31,26 @@ namespace SuiteTests
 
         public string[] Run(string[] a_boxAnswers, string a_failFile = null, bool a_launchAfter = false)
         {
-            AppDomain domain;
-            var session = PatchSession.Create<PatchSession>(out domain);
-            try
+            return InSession(session =>
             {
-                session.Prepare(Game.Bin32, Port);
                 string[] events = session.Run(EPatchType.eFrontend, a_boxAnswers, a_failFile);
                 if (a_launchAfter)
                 {
                     session.Launch();
                 }
                 return events;
+            });
+        }
+
+        /// <summary>Runs a_use on a PatchSession in a fresh AppDomain, prepared for this game.</summary>
+        public T InSession<T>(Func<PatchSession, T> a_use)
+        {
+            AppDomain domain;
+            var session = PatchSession.Create<PatchSession>(out domain);
+            try
+            {
+                session.Prepare(Game.Bin32, Port);
+                return a_use(session);
             }
             finally
             {

@@ -72,6 +72,24 @@ namespace SuiteTests
             lock (m_events) return m_events.ToArray();
         }
 
+        /// <summary>Shows the bootstrap patcher as Program does; true once its window has closed.</summary>
+        public bool RunBootstrapPatcherForm()
+        {
+            bool closed = false;
+            var ui = new Thread(() =>
+            {
+                var form = new BootstrapPatcher.BootstrapPatcherForm();
+                if (form.ReadyToRun())
+                {
+                    System.Windows.Forms.Application.Run(form);
+                    closed = true;
+                }
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            return ui.Join(120000) && closed;
+        }
+
         public void Launch()
         {
             PatchBot.PatchBot.launchExe();
