@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using PatchUtil;
@@ -41,14 +42,15 @@ namespace SuiteTests
         /// </summary>
         public string[] Run(EPatchType a_type, string[] a_boxAnswers, string a_failFile = null)
         {
-            new Thread(() =>
+            var answerer = new Thread(() =>
             {
                 foreach (string answer in a_boxAnswers)
                 {
                     string text = TestSupport.AnswerBox(answer, 120000)();
                     lock (m_events) m_events.Add("box: " + text);
                 }
-            }) { IsBackground = true }.Start();
+            }) { IsBackground = true };
+            answerer.Start();
 
             var bot = new PatchBot.PatchBot(a_type, PatchUtilities.getPatchTargetFromFile(Directory.GetCurrentDirectory()));
             PatchBot.PatchBot.bMainWindowOpen = true;
@@ -69,6 +71,7 @@ namespace SuiteTests
             {
                 add("timed out");
             }
+            answerer.Join(5000);
             lock (m_events) return m_events.ToArray();
         }
 
@@ -88,6 +91,55 @@ namespace SuiteTests
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             return ui.Join(120000) && closed;
+        }
+
+        /// <summary>
+        /// Shows the game patcher as Program does, accepts the terms once they are scrolled to
+        /// their end, and closes the window once Play is enabled; true if it was.
+        /// </summary>
+        public bool RunGamePatcherFormAcceptingTerms()
+        {
+            bool playEnabled = false;
+            System.Windows.Forms.Form form = null;
+            var ui = new Thread(() =>
+            {
+                form = new Patcher.GamePatcherForm(false, false);
+                if (form is Patcher.GamePatcherForm patcher && patcher.IsOkToStart())
+                {
+                    System.Windows.Forms.Application.Run(form);
+                }
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            var until = DateTime.Now.AddSeconds(120);
+            while (ui.IsAlive && DateTime.Now < until)
+            {
+                Thread.Sleep(200);
+                var tos = System.Windows.Forms.Application.OpenForms.OfType<PatchUtil.TOSForm>().FirstOrDefault();
+                if (tos != null)
+                {
+                    tos.Invoke((System.Windows.Forms.MethodInvoker)delegate
+                    {
+                        var text = TestSupport.AllControls(tos).OfType<System.Windows.Forms.RichTextBox>().First();
+                        text.SelectionStart = text.TextLength;
+                        text.ScrollToCaret();
+                        System.Windows.Forms.Application.DoEvents();
+                        TestSupport.AllControls(tos).OfType<System.Windows.Forms.Button>().First(b => b.Text == "Accept").PerformClick();
+                    });
+                }
+                if (form != null && form.IsHandleCreated)
+                {
+                    form.Invoke((System.Windows.Forms.MethodInvoker)delegate
+                    {
+                        playEnabled = TestSupport.AllControls(form).OfType<Patcher.CustomButton>().Single().Enabled;
+                        if (playEnabled)
+                        {
+                            form.Close();
+                        }
+                    });
+                }
+            }
+            return ui.Join(10000) && playEnabled;
         }
 
         public void Launch()

@@ -8,6 +8,7 @@ using System.Reflection;
 using System.IO;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
+using PatchUtil;
 
 namespace Patcher
 {
@@ -29,7 +30,15 @@ namespace Patcher
 				gameSecuritySettings.AddAccessRule(gameRule);
 				// Full control for the world SID lets processes under other accounts open the same
 				// global mutex.
-				gameMutex.SetAccessControl(gameSecuritySettings);
+				try
+				{
+					gameMutex.SetAccessControl(gameSecuritySettings);
+				}
+				catch (PlatformNotSupportedException)
+				{
+					// Mono has no access control for mutexes; the rule only matters to other
+					// accounts on Windows.
+				}
 
 				bool hasGameHandle = false;
 				try
@@ -75,7 +84,14 @@ namespace Patcher
 						MutexRights.FullControl, AccessControlType.Allow);
 					MutexSecurity securitySettings = new MutexSecurity();
 					securitySettings.AddAccessRule(rule);
-					exclusivityMutex.SetAccessControl(securitySettings);
+					try
+					{
+						exclusivityMutex.SetAccessControl(securitySettings);
+					}
+					catch (PlatformNotSupportedException)
+					{
+						// As above: not supported by Mono.
+					}
 
 					bool hasHandle = false;
 					try  // ...seize the app single instance handle...
