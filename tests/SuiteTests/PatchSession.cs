@@ -142,6 +142,52 @@ namespace SuiteTests
             return ui.Join(10000) && playEnabled;
         }
 
+        /// <summary>
+        /// Starts the repair tool as its Program does, turns on two-way consolidation in its
+        /// Options, scans, fixes, and returns what its text box showed after each step.
+        /// </summary>
+        public string[] RunRepairScanAndFix()
+        {
+            System.Windows.Forms.Form form = null;
+            var ui = new Thread(() =>
+            {
+                var repair = new JALTEVORepairTool.RepairToolForm(new string[0]);
+                form = repair;
+                if (repair.isOkToRun)
+                {
+                    System.Windows.Forms.Application.Run(repair);
+                }
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Func<Func<System.Windows.Forms.Control, bool>, System.Windows.Forms.Control> find = match =>
+            {
+                System.Windows.Forms.Control found = null;
+                for (int i = 0; i < 600 && found == null; i++, Thread.Sleep(100))
+                {
+                    if (form != null && form.IsHandleCreated)
+                        form.Invoke((System.Windows.Forms.MethodInvoker)delegate { found = TestSupport.AllControls(form).FirstOrDefault(c => match(c) && c.Visible && c.Enabled); });
+                }
+                return found;
+            };
+            Action<string> click = text => { var b = find(c => c is System.Windows.Forms.Button && c.Text == text); form.Invoke((System.Windows.Forms.MethodInvoker)delegate { ((System.Windows.Forms.Button)b).PerformClick(); }); };
+            Func<string> output = () => { string text = null; form.Invoke((System.Windows.Forms.MethodInvoker)delegate { text = TestSupport.AllControls(form).OfType<System.Windows.Forms.TextBox>().Single().Text; }); return text; };
+
+            var optionsSet = TestSupport.Answer<JALTEVORepairTool.RepairToolOptionsForm>("OK",
+                dlg => TestSupport.AllControls(dlg).OfType<System.Windows.Forms.CheckBox>().First(c => c.Text.StartsWith("Remove local files")).Checked = true);
+            click("Options");
+            optionsSet();
+            click("START SCAN");
+            find(c => c.Text == "FIX ERRORS");
+            string scanned = output();
+            click("FIX ERRORS");
+            find(c => c is System.Windows.Forms.Label && c.Text == "Done!");
+            string fixedText = output();
+            form.Invoke((System.Windows.Forms.MethodInvoker)delegate { form.Close(); });
+            ui.Join(10000);
+            return new[] { scanned, fixedText };
+        }
+
         public void Launch()
         {
             PatchBot.PatchBot.launchExe();

@@ -56,21 +56,31 @@ namespace SuiteTests
         /// </summary>
         public static Func<string> AnswerBox(string a_button, int a_timeoutMs = 30000)
         {
+            return Answer<CustomTextBox>(a_button, null, a_timeoutMs);
+        }
+
+        /// <summary>
+        /// Waits for a form of type T to show, runs a_before on it, then clicks the button with
+        /// the given caption; returns the form's label texts once answered.
+        /// </summary>
+        public static Func<string> Answer<T>(string a_button, Action<T> a_before = null, int a_timeoutMs = 30000) where T : Form
+        {
             string seen = null;
             var thread = new Thread(() =>
             {
                 var until = DateTime.Now.AddMilliseconds(a_timeoutMs);
                 while (DateTime.Now < until)
                 {
-                    Form box = null;
-                    try { box = Application.OpenForms.OfType<CustomTextBox>().FirstOrDefault(f => f.Visible); }
+                    T form = null;
+                    try { form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible); }
                     catch (InvalidOperationException) { }
-                    if (box != null)
+                    if (form != null)
                     {
-                        box.Invoke((MethodInvoker)delegate
+                        form.Invoke((MethodInvoker)delegate
                         {
-                            seen = string.Join("\n", AllControls(box).OfType<Label>().Select(l => l.Text));
-                            AllControls(box).OfType<Button>().First(b => b.Text == a_button).PerformClick();
+                            seen = string.Join("\n", AllControls(form).OfType<Label>().Select(l => l.Text));
+                            if (a_before != null) a_before(form);
+                            AllControls(form).OfType<Button>().First(b => b.Text == a_button).PerformClick();
                         });
                         return;
                     }

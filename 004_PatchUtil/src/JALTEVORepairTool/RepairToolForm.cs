@@ -568,7 +568,7 @@ namespace JALTEVORepairTool
             String[] tempSplit = m_remoteList.Split('\n');
             foreach (String pair in tempSplit)
             {
-                if (!pair.ToLower().Contains("mworepairtool.exe"))
+                if (!pair.ToLower().Contains("jaltevorepairtool.exe"))
                     m_remoteHashList.Add(pair);
             }
         }
@@ -592,14 +592,17 @@ namespace JALTEVORepairTool
                 {
                     if (m_bQuitRequested)
                         return;
-                    String local = rootInfo.FullName.Replace(rootDir, "").ToLower();
+                    // The server's list and the exclusions below name files with '\\'; paths from the
+                    // runtime take that form here (no change on Windows).
+                    String relative = rootInfo.FullName.Replace(Path.DirectorySeparatorChar, '\\').Replace(rootDir.Replace(Path.DirectorySeparatorChar, '\\'), "");
+                    String local = relative.ToLower();
                     if (!local.StartsWith("logbackups")
                         && !local.StartsWith("directx9.0c")
                         && !local.StartsWith("bin32\\patcherlogs")
                         && !local.StartsWith("bin32\\license.rtf")
                         && !local.StartsWith("bin32\\mwopatcher.cfg")
                         && !local.StartsWith("bin32\\patchbot.cfg")
-                        && !local.StartsWith("bin32\\mworepairtool.exe")
+                        && !local.StartsWith("bin32\\jaltevorepairtool.exe")
                         && !local.StartsWith("bin32\\lock_override.txt")
                         && !local.StartsWith("omicron.log")
                         && !local.StartsWith("omicrononline.log")
@@ -627,7 +630,7 @@ namespace JALTEVORepairTool
                                 List<String> tempList = new List<string>();
                                 foreach (FileInfo hashInfo in hashDirInfo.GetFiles("*", SearchOption.AllDirectories))
                                 {
-                                    String niceFileName = hashInfo.FullName.Replace(hashDir, "");
+                                    String niceFileName = hashInfo.FullName.Replace(Path.DirectorySeparatorChar, '\\').Replace(hashDir.Replace(Path.DirectorySeparatorChar, '\\'), "");
                                     setCurrentOp(niceFileName);
                                     String md5 = PatchUtilities.CreateMD5Hash(hashInfo.FullName).ToLower();
                                     String temp1 = local + "|+|" + niceFileName + "|-|" + md5;
@@ -646,7 +649,7 @@ namespace JALTEVORepairTool
                                 appendOutput("Caught an exception while processing that file (likely corrupted).  Marked for repair.");
                                 appendOutput(e.Message);
 
-                                m_corruptedFileList.Add(rootInfo.FullName.Replace(rootDir, ""));
+                                m_corruptedFileList.Add(relative);
                             }
                         }
                         else

@@ -1,0 +1,88 @@
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+using Ionic.Zip;
+using JALTEVORepairTool;
+using Xunit;
+
+namespace SuiteTests
+{
+    public class RepairToolTests
+    {
+        private static string Md5(string a_path)
+        {
+            using (var md5 = MD5.Create())
+            using (var stream = File.OpenRead(a_path))
+            {
+                return string.Concat(md5.ComputeHash(stream).Select(b => b.ToString("x2")));
+            }
+        }
+
+        [Fact]
+        public void AScanFindsWhatDiffersFromTheServersListAndAFixRepairsIt()
+        {
+            using (var world = new PatchWorld())
+            {
+                string game = world.Game.Game;
+                PatchData.Write(game, "keep.txt", "damaged");
+                PatchData.Write(game, "extra.txt", "not needed");
+                PatchData.Write(game, "sub/same.txt", "same");
+                PatchData.Write(game, "data.pak", PatchData.Zip("inner.txt", "old entry", "other.txt", "other"));
+                world.Serve("live/keep.txt", "repaired");
+                world.Serve("live/sub/new.txt", "was missing");
+                world.Serve("live/data.pak", PatchData.Zip("inner.txt", "new entry", "other.txt", "other"));
+                // The list covers what Bin32 holds, so that only extra.txt is unneeded.
+                var list = Directory.GetFiles(world.Game.Bin32).Select(f => "Bin32\\" + Path.GetFileName(f) + "|-|" + Md5(f)).ToList();
+                list.Add("keep.txt|-|" + PatchData.Md5("repaired"));
+                list.Add("sub\\same.txt|-|" + PatchData.Md5("same"));
+                list.Add("sub\\new.txt|-|" + PatchData.Md5("was missing"));
+                list.Add("data.pak|+|inner.txt|-|" + PatchData.Md5("new entry"));
+                list.Add("data.pak|+|other.txt|-|" + PatchData.Md5("other"));
+                list.Add("Bin32\\JALTEVORepairTool.exe|-|0");
+                world.Serve("RemoteMD5s.txt", string.Join("\n", list) + "\n");
+
+                string[] output = world.InSession(session => session.RunRepairScanAndFix());
+
+                string mismatches = output[0].Substring(output[0].IndexOf("MISMATCHED FILES:"));
+                Assert.Contains("keep.txt-->http://patcher.example/patch/Production/live/keep.txt", mismatches);
+                Assert.Contains("new.txt-->http://patcher.example/patch/Production/live/sub/new.txt", mismatches);
+                Assert.Contains("data.pak-->", mismatches);
+                Assert.DoesNotContain("same.txt", mismatches);
+                Assert.DoesNotContain("RepairTool", mismatches);
+                Assert.Contains("FOUND LOCAL FILES FOR REMOVAL!", output[0]);
+                Assert.Contains(" -Cleaned!", output[1]);
+
+                Assert.Equal("repaired", PatchData.Read(game, "keep.txt"));
+                Assert.Equal("was missing", PatchData.Read(game, "sub/new.txt"));
+                Assert.False(File.Exists(Path.Combine(game, "extra.txt")));
+                using (var pak = ZipFile.Read(Path.Combine(game, "data.pak")))
+                {
+                    var inner = new MemoryStream();
+                    pak["inner.txt"].Extract(inner);
+                    Assert.Equal("new entry", System.Text.Encoding.UTF8.GetString(inner.ToArray()));
+                }
+            }
+        }
+
+        [Fact]
+        public void TheOptionsDialogReturnsTheBoxesOnOkAndNothingOnCancel()
+        {
+            var current = new RepairOptions { CleanShaders = true };
+
+            var answered = TestSupport.Answer<RepairToolOptionsForm>("OK", dlg =>
+                TestSupport.AllControls(dlg).OfType<CheckBox>().First(c => c.Text.StartsWith("Clean local profiles")).Checked = true);
+            RepairOptions chosen = RepairToolOptionsForm.ShowModal(current);
+            answered();
+            Assert.True(chosen.CleanShaders);
+            Assert.True(chosen.CleanProfile);
+            Assert.False(chosen.TwoWayConsolidation || chosen.CleanFEData || chosen.CleanSystemOverride);
+
+            answered = TestSupport.Answer<RepairToolOptionsForm>("Cancel", dlg =>
+                TestSupport.AllControls(dlg).OfType<CheckBox>().First().Checked = true);
+            Assert.Null(RepairToolOptionsForm.ShowModal(current));
+            answered();
+            Assert.False(current.TwoWayConsolidation);
+        }
+    }
+}
