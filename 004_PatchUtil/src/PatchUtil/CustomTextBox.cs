@@ -18,7 +18,6 @@ namespace PatchUtil
         {
             this.FormBorderStyle = FormBorderStyle.None;
             this.StartPosition = FormStartPosition.CenterScreen;
-            this.ShowInTaskbar = true;
             this.TopMost = true;
             this.BackColor = Color.FromArgb(41, 47, 52);
             this.ForeColor = Color.Gainsboro;
