@@ -105,21 +105,16 @@ namespace SuiteTests
         }
 
         /// <summary>Runs a built exe under Mono in a_workDir and waits for it.</summary>
-        public static Process RunExe(string a_exe, string a_workDir, string a_args = "", bool a_wait = true)
+        public static void RunExe(string a_exe, string a_workDir)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + a_exe + "\" " + a_args)
+            var psi = new ProcessStartInfo("mono", "\"" + a_exe + "\"")
             {
                 WorkingDirectory = a_workDir,
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            Process p = Process.Start(psi);
-            if (a_wait)
-            {
-                Assert.True(p.WaitForExit(60000), a_exe + " did not end");
-            }
-            return p;
+            Assert.True(Process.Start(psi).WaitForExit(60000), a_exe + " did not end");
         }
     }
 }
