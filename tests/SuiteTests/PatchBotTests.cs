@@ -175,8 +175,7 @@ namespace SuiteTests
                 world.Serve("frontend/FrontendPatchInventory.txt", "FrontendPatch_19\r\nFrontendPatch_20\r\n");
                 world.Serve("frontend/FrontendPatch_20.zip", zip);
                 // A partial download whose first half is wrong: resuming keeps it, so the hash fails.
-                string md5 = BitConverter.ToString(System.Security.Cryptography.MD5.Create().ComputeHash(zip)).Replace("-", "").ToLower();
-                PatchData.Write(world.Game.Root, "JALTEVOUpdate/FrontendPatch_20.zip." + md5, new byte[zip.Length / 2]);
+                PatchData.Write(world.Game.Root, "JALTEVOUpdate/FrontendPatch_20.zip." + PatchData.Md5(zip), new byte[zip.Length / 2]);
 
                 string[] events = world.Run(new[] { "Retry" });
 

@@ -14,9 +14,14 @@ namespace SuiteTests
     {
         public static string Md5(string a_text)
         {
+            return Md5(Encoding.UTF8.GetBytes(a_text));
+        }
+
+        public static string Md5(byte[] a_data)
+        {
             using (MD5 md5 = MD5.Create())
             {
-                return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(a_text))).Replace("-", "").ToLower();
+                return BitConverter.ToString(md5.ComputeHash(a_data)).Replace("-", "").ToLower();
             }
         }
 

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 using Ionic.Zip;
 using JALTEVORepairTool;
@@ -10,15 +9,6 @@ namespace SuiteTests
 {
     public class RepairToolTests
     {
-        private static string Md5(string a_path)
-        {
-            using (var md5 = MD5.Create())
-            using (var stream = File.OpenRead(a_path))
-            {
-                return string.Concat(md5.ComputeHash(stream).Select(b => b.ToString("x2")));
-            }
-        }
-
         [Fact]
         public void AScanFindsWhatDiffersFromTheServersListAndAFixRepairsIt()
         {
@@ -33,7 +23,7 @@ namespace SuiteTests
                 world.Serve("live/sub/new.txt", "was missing");
                 world.Serve("live/data.pak", PatchData.Zip("inner.txt", "new entry", "other.txt", "other"));
                 // The list covers what Bin32 holds, so that only extra.txt is unneeded.
-                var list = Directory.GetFiles(world.Game.Bin32).Select(f => "Bin32\\" + Path.GetFileName(f) + "|-|" + Md5(f)).ToList();
+                var list = Directory.GetFiles(world.Game.Bin32).Select(f => "Bin32\\" + Path.GetFileName(f) + "|-|" + PatchData.Md5(File.ReadAllBytes(f))).ToList();
                 list.Add("keep.txt|-|" + PatchData.Md5("repaired"));
                 list.Add("sub\\same.txt|-|" + PatchData.Md5("same"));
                 list.Add("sub\\new.txt|-|" + PatchData.Md5("was missing"));
