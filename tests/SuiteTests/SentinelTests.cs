@@ -1,4 +1,6 @@
 using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace SuiteTests
@@ -17,6 +19,10 @@ namespace SuiteTests
                 File.WriteAllText(Path.Combine(dir, "b.exe"), "old b");
                 File.SetAttributes(Path.Combine(dir, "b.exe"), FileAttributes.ReadOnly);
                 File.WriteAllText(Path.Combine(dir, "b.exe__sentinel"), "new b");
+                // The game's launcher: the client stand-in under the name Sentinel.cs gives it, as stubs/start lays it out.
+                string source = File.ReadAllText(Path.Combine(TestSupport.OutDir, "..", "..", "..", "..", "..", "001_BootstrapSentinel", "src", "Sentinel.cs"));
+                string launcher = Regex.Match(source, @"launchTarget = .*""\\\\([^""]*)""").Groups[1].Value;
+                File.Copy(Path.Combine(TestSupport.OutDir, "JALTEVOClient.exe"), Path.Combine(dir, launcher));
 
                 TestSupport.RunExe(Path.Combine(TestSupport.OutDir, "BootstrapSentinel.exe"), dir);
 
@@ -27,8 +33,10 @@ namespace SuiteTests
                 string log = File.ReadAllText(Path.Combine(dir, "PatcherLogs", "bootstrap_patcher_log.txt"));
                 Assert.Contains("Starting sentinel, found 2 files to swap.", log);
                 Assert.Contains("Swapping " + dir, log);
-                // The launcher the sentinel names is not in this folder, so starting it is what fails.
-                Assert.Contains("Exception: ", log);
+                Assert.DoesNotContain("Error", log);
+                string record = Path.Combine(dir, Path.GetFileNameWithoutExtension(launcher) + ".log");
+                for (int i = 0; i < 100 && !File.Exists(record); i++) Thread.Sleep(100);
+                Assert.Contains("started with [] in " + dir, File.ReadAllText(record));
             }
         }
     }
