@@ -16,13 +16,13 @@ namespace SuiteTests
             {
                 string game = world.Game.Game;
                 PatchData.Write(game, "keep.txt", "damaged");
-                PatchData.Write(game, "extra.txt", "not needed");
+                PatchData.Write(game, "Extra/Unneeded.txt", "not needed");
                 PatchData.Write(game, "sub/same.txt", "same");
                 PatchData.Write(game, "data.pak", PatchData.Zip("inner.txt", "old entry", "other.txt", "other"));
                 world.Serve("live/keep.txt", "repaired");
                 world.Serve("live/sub/new.txt", "was missing");
                 world.Serve("live/data.pak", PatchData.Zip("inner.txt", "new entry", "other.txt", "other"));
-                // The list covers what Bin32 holds, so that only extra.txt is unneeded.
+                // The list covers what Bin32 holds, so that only Extra/Unneeded.txt is unneeded.
                 var list = Directory.GetFiles(world.Game.Bin32).Select(f => "Bin32\\" + Path.GetFileName(f) + "|-|" + PatchData.Md5(File.ReadAllBytes(f))).ToList();
                 list.Add("keep.txt|-|" + PatchData.Md5("repaired"));
                 list.Add("sub\\same.txt|-|" + PatchData.Md5("same"));
@@ -45,7 +45,7 @@ namespace SuiteTests
 
                 Assert.Equal("repaired", PatchData.Read(game, "keep.txt"));
                 Assert.Equal("was missing", PatchData.Read(game, "sub/new.txt"));
-                Assert.False(File.Exists(Path.Combine(game, "extra.txt")));
+                Assert.False(Directory.Exists(Path.Combine(game, "Extra")));
                 using (var pak = ZipFile.Read(Path.Combine(game, "data.pak")))
                 {
                     var inner = new MemoryStream();

@@ -33,6 +33,7 @@ namespace JALTEVORepairTool
         private static List<String> m_remoteHashList = new List<String>();
         private static List<String> m_localHashList = new List<String>();
         private static List<String> m_localFilesForRemoval = new List<String>();
+        private static Dictionary<String, String> m_localNamesOnDisk = new Dictionary<String, String>();  //lower-cased name -> as found
         private static List<String> m_corruptedFileList = new List<String>();
         private static List<MismatchPair> m_mismatches = new List<MismatchPair>();
         private static string m_remoteList = "";
@@ -522,6 +523,7 @@ namespace JALTEVORepairTool
             m_remoteHashList.Clear();
             m_localHashList.Clear();
             m_localFilesForRemoval.Clear();
+            m_localNamesOnDisk.Clear();
             m_mismatches.Clear();
             m_corruptedFileList.Clear();
 
@@ -613,6 +615,7 @@ namespace JALTEVORepairTool
                         && !local.StartsWith("user.cfg"))
                     {
                         setCurrentFileName("Checking file: " + local);
+                        m_localNamesOnDisk[local] = relative;
                         if (local.EndsWith(".pak", StringComparison.CurrentCultureIgnoreCase))
                         {
                             //attempt unzip the paks and individually process each file
@@ -739,7 +742,7 @@ namespace JALTEVORepairTool
                 {
                     if (!remoteFileNames.Contains(localFile))
                     {
-                        m_localFilesForRemoval.Add(m_rootGameDir + localFile);
+                        m_localFilesForRemoval.Add(m_rootGameDir + m_localNamesOnDisk[localFile]);
                     }
                 }
             }
