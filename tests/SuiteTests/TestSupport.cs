@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Microsoft.Win32;
 using System.Threading;
 using System.Windows.Forms;
 using PatchUtil;
@@ -12,13 +14,17 @@ using Xunit;
 
 namespace SuiteTests
 {
-    /// <summary>A temporary game folder: Root\Game\Bin32, deleted on Dispose.</summary>
+    /// <summary>
+    /// A temporary game folder: Root\Game\Bin32, deleted on Dispose, which also puts back the user's
+    /// TEMPFOLDER values (or their absence) that the code under test sets.
+    /// </summary>
     public sealed class TempGame : IDisposable
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "suite_" + Guid.NewGuid().ToString("N"));
         public string Game { get { return Path.Combine(Root, "Game"); } }
         public string Bin32 { get { return Path.Combine(Game, "Bin32"); } }
         private readonly string m_oldDir = Directory.GetCurrentDirectory();
+        private readonly Dictionary<string, object> m_oldTempFolders = TempFolders();
 
         public TempGame()
         {
@@ -35,9 +41,37 @@ namespace SuiteTests
             return this;
         }
 
+        /// <summary>The TEMPFOLDER values under HKCU\SOFTWARE, by key.</summary>
+        private static Dictionary<string, object> TempFolders()
+        {
+            var found = new Dictionary<string, object>();
+            var keys = new Stack<string>(new[] { "SOFTWARE" });
+            while (keys.Count > 0)
+            {
+                string name = keys.Pop();
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(name))
+                {
+                    if (key == null) continue;
+                    object value = key.GetValue("TEMPFOLDER");
+                    if (value != null) found[name] = value;
+                    foreach (string sub in key.GetSubKeyNames()) keys.Push(name + "\\" + sub);
+                }
+            }
+            return found;
+        }
+
         public void Dispose()
         {
             Directory.SetCurrentDirectory(m_oldDir);
+            foreach (var now in TempFolders())
+            {
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(now.Key, true))
+                {
+                    object old;
+                    if (m_oldTempFolders.TryGetValue(now.Key, out old)) key.SetValue("TEMPFOLDER", old);
+                    else key.DeleteValue("TEMPFOLDER");
+                }
+            }
             foreach (string f in Directory.GetFiles(Root, "*", SearchOption.AllDirectories))
             {
                 File.SetAttributes(f, FileAttributes.Normal);
