@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using Microsoft.Win32;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using PatchUtil;
 using Xunit;
 
@@ -126,7 +126,7 @@ namespace SuiteTests
             return () => { thread.Join(a_timeoutMs); return seen; };
         }
 
-        public static System.Collections.Generic.IEnumerable<Control> AllControls(Control a_parent)
+        public static IEnumerable<Control> AllControls(Control a_parent)
         {
             foreach (Control c in a_parent.Controls)
             {
