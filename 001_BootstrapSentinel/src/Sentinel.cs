@@ -112,9 +112,9 @@ namespace BootstrapSentinel
 
             try
             {
-                // FileMode.OpenOrCreate opens with read/write access, so a file open elsewhere or
-                // marked read-only counts as locked and skips the swap.
-                using (new FileStream(fileName, FileMode.OpenOrCreate)) { }
+                // Opening for writing fails while the file is open elsewhere. A read-only file is
+                // only opened for reading, since the copy below clears that attribute itself.
+                using (new FileStream(fileName, FileMode.OpenOrCreate, file.IsReadOnly ? FileAccess.Read : FileAccess.ReadWrite)) { }
             }
             catch
             {
@@ -156,6 +156,11 @@ namespace BootstrapSentinel
                     File.Copy(sourcePath, destPath, true);
 
                     File.SetAttributes(destPath, attributesForReset);
+                }
+                else if (File.Exists(sourcePath))
+                {
+                    // Nothing is there to retry over; a missing source only means there is no backup to make.
+                    throw;
                 }
             }
         }
