@@ -150,6 +150,25 @@ namespace SuiteTests
         }
 
         [Fact]
+        public void ACorruptPakIsFetchedFromLiveInsteadOfPatched()
+        {
+            using (var world = new PatchWorld())
+            {
+                PatchData.Write(world.Game.Game, "data.pak", PatchData.Damage(PatchData.Zip("inner.txt", "alpha beta"), "alpha beta"));
+                byte[] live = PatchData.Zip("inner.txt", "ALPHA beta");
+                world.Serve("live/data.pak", live);
+                world.Serve("frontend/FrontendPatchInventory.txt", "FrontendPatch_19\r\nFrontendPatch_20\r\n");
+                world.Serve("frontend/FrontendPatch_20.zip", PatchData.Zip("data.pak.patch", PatchData.Zip(
+                    "inner.txt.patch", PatchData.Hunk(0, 5, "ALPHA"),
+                    "inner.txt.hash", PatchData.Md5("alpha beta"))));
+
+                Assert.Contains("complete: Update complete", world.Run(new string[0]));
+                Assert.Equal(live, File.ReadAllBytes(Path.Combine(world.Game.Game, "data.pak")));
+                Assert.Contains("Caught a pak corrupted exception.", world.Log());
+            }
+        }
+
+        [Fact]
         public void AnUnlistedOrMissingLocalVersionGetsTheZtnPatch()
         {
             using (var world = new PatchWorld())

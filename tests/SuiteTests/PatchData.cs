@@ -37,7 +37,7 @@ namespace SuiteTests
         /// <summary>Entries are name, content pairs; content is a string or a byte[].</summary>
         public static byte[] Zip(params object[] a_entries)
         {
-            using (var zip = new ZipFile())
+            using (var zip = new ZipFile { CompressionLevel = Ionic.Zlib.CompressionLevel.None })
             using (var stream = new MemoryStream())
             {
                 for (int i = 0; i < a_entries.Length; i += 2)
@@ -48,6 +48,13 @@ namespace SuiteTests
                 zip.Save(stream);
                 return stream.ToArray();
             }
+        }
+
+        /// <summary>Changes the first byte of a_text in a zip from Zip (which stores its entries as they are), so that extracting that entry fails its CRC check.</summary>
+        public static byte[] Damage(byte[] a_zip, string a_text)
+        {
+            a_zip[Encoding.GetEncoding(28591).GetString(a_zip).IndexOf(a_text, StringComparison.Ordinal)] ^= 1;
+            return a_zip;
         }
 
         public static void Write(string a_root, string a_relPath, object a_content)

@@ -61,9 +61,9 @@ namespace BootstrapPatcher
                     EnableRaisingEvents = true,
                     StartInfo = psi
                 };
+                // The elevated copy takes the mutex over, or its own check would see this one.
+                mutex.ReleaseMutex();
                 process.Start();
-                // Waits for the elevated copy so this process holds the mutex meanwhile; the new
-                // copy's own mutex check still sees it, since the mutex is only released on exit.
                 process.WaitForExit();
             }
 

@@ -238,11 +238,12 @@ namespace PatchBot
 
             try
             {
-                var updateZip = new ZipFile(getPatchZipPath());
-                log("Extracting patch zip...", EStatusType.eStatusMain, EStatus.eStatusNone);
-                updateZip.ExtractProgress += new EventHandler<ExtractProgressEventArgs>(extractPatchZipEventHandler);
-                updateZip.ExtractAll(getPatchFilesDir(), ExtractExistingFileAction.OverwriteSilently);
-                updateZip.Dispose();
+                using (var updateZip = new ZipFile(getPatchZipPath()))
+                {
+                    log("Extracting patch zip...", EStatusType.eStatusMain, EStatus.eStatusNone);
+                    updateZip.ExtractProgress += new EventHandler<ExtractProgressEventArgs>(extractPatchZipEventHandler);
+                    updateZip.ExtractAll(getPatchFilesDir(), ExtractExistingFileAction.OverwriteSilently);
+                }
             }
             catch (Exception e)
             {
@@ -252,6 +253,7 @@ namespace PatchBot
                     string driveLetter = Path.GetPathRoot(getPatchZipPath());
                     throw new InsufficialDiskSpaceException("Insufficient disk space on " + driveLetter, e);
                 }
+                throw;
             }
             hideSubProgress();
 
@@ -714,6 +716,7 @@ namespace PatchBot
                                         {
                                             log("Caught an exception while processing op " + curPatchOp.ToString(), EStatusType.eStatusMain, EStatus.eStatusNone);
                                             log("Ex: " + ex.Message, EStatusType.eStatusMain, EStatus.eStatusNone);
+                                            throw;
                                         }
                                     }
                                     break;
@@ -1316,6 +1319,7 @@ namespace PatchBot
                             string driveLetter = Path.GetPathRoot(a_basePakPath);
                             throw new InsufficialDiskSpaceException("Insufficient disk space on " + driveLetter, e);
                         }
+                        throw;
                     }
                 }
                 finally
@@ -1331,6 +1335,10 @@ namespace PatchBot
                             patchFilesDir,
                             performPatchOp,
                             performDirPatchOp);
+                }
+                catch (PakCorruptedException)
+                {
+                    throw;
                 }
                 catch(Exception e)
                 {
@@ -1371,12 +1379,17 @@ namespace PatchBot
                         string driveLetter = Path.GetPathRoot(a_basePakPath);
                         throw new InsufficialDiskSpaceException("Insufficient disk space on " + driveLetter, e);
                     }
+                    throw;
                 }
             }
             catch (PakCorruptedException pcex)
             {
                 PatchBot.log("Caught a pak corrupted exception.  File has been added to repair list.", EStatusType.eStatusMain, EStatus.eStatusNone);
                 PatchBot.log("Exception: " + pcex.Message, EStatusType.eStatusMain, EStatus.eStatusNone);
+                if (m_curBasePak != null)
+                {
+                    m_curBasePak.Dispose();
+                }
             }
             catch (Exception e)
             {
@@ -1388,6 +1401,7 @@ namespace PatchBot
                 {
                     m_curBasePak.Dispose();
                 }
+                m_bPatchingPak = false;
                 throw new Exception("Caught an exception in applyPakPatch().", e);
             }
         }
