@@ -1,7 +1,11 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using PatchUtil;
 using Xunit;
 
@@ -67,6 +71,7 @@ namespace SuiteTests
             string baseDir = Path.GetTempPath() + "patchFiles\\";
             string full = Path.Combine(Path.GetTempPath(), "patchFiles", "sub", "x.txt");
             Assert.Equal("sub" + sep + "x.txt", PatchUtilities.getRelPath(full, baseDir));
+            Assert.Equal("sub" + sep + "x.txt", PatchUtilities.getRelPath(full, Path.Combine(Path.GetTempPath(), "patchFiles")));
             Assert.Equal("", PatchUtilities.getRelDirPath(Path.GetTempPath(), Path.GetTempPath()));
             var e = Assert.Throws<Exception>(() => PatchUtilities.getRelPath(Path.Combine(Path.GetTempPath(), "other", "x.txt"), baseDir));
             Assert.Contains("does not start with", e.Message);
@@ -136,7 +141,93 @@ namespace SuiteTests
                 second.Start();
                 Assert.True(second.Join(10000), "asked again");
                 Assert.Equal(chosen, again);
+
+                // A custom folder that already has the default's name is taken as it is.
+                string custom = Path.Combine(game.Root, "custom", "JALTEVOUpdate");
+                Directory.CreateDirectory(custom);
+                new Thread(() =>
+                {
+                    TestSupport.AnswerBox("Set Custom")();
+                    PickFolder(custom);
+                    TestSupport.AnswerBox("Ok", 5000)();
+                }) { IsBackground = true }.Start();
+                Assert.Equal(custom, PatchUtilities.checkTempDirectory(EPatchTarget.eTestStage, true).TrimEnd('/', '\\'));
+                Assert.Equal(custom, PatchUtilities.checkTempDirectory(EPatchTarget.eTestStage, false).TrimEnd('/', '\\'));
             }
+        }
+
+        /// <summary>
+        /// Picks a_path in the folder browser as a user would, node by node from My Computer and
+        /// the file system's root (the node whose RealPath is "/" in Mono's dialog), then clicks OK.
+        /// </summary>
+        private static void PickFolder(string a_path)
+        {
+            Form dialog = null;
+            for (int i = 0; i < 100 && dialog == null; i++, Thread.Sleep(100))
+            {
+                try { dialog = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Visible && f.Text == "Browse For Folder"); }
+                catch (InvalidOperationException) { }
+            }
+            TreeView tree = null;
+            dialog.Invoke((MethodInvoker)delegate { tree = TestSupport.AllControls(dialog).OfType<TreeView>().Single(); });
+            TreeNode node = null;
+            foreach (string part in new[] { "My Computer", "/" }.Concat(a_path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries)))
+            {
+                TreeNode found = null;
+                for (int i = 0; i < 100 && found == null; i++, Thread.Sleep(100))
+                {
+                    dialog.Invoke((MethodInvoker)delegate
+                    {
+                        found = (node == null ? tree.Nodes[0].Nodes : node.Nodes).Cast<TreeNode>().FirstOrDefault(n => n.Text == part
+                            || part == "/" && (string)n.GetType().GetProperty("RealPath").GetValue(n) == part);
+                    });
+                }
+                node = found;
+                dialog.Invoke((MethodInvoker)delegate { tree.SelectedNode = node; node.Expand(); });
+            }
+            dialog.Invoke((MethodInvoker)delegate { TestSupport.AllControls(dialog).OfType<Button>().First(b => b.Text == "OK").PerformClick(); });
+        }
+
+        [Fact]
+        public void ADownloadTakesItsMd5FromAnETagWithoutASize()
+        {
+            byte[] data = Encoding.UTF8.GetBytes("patch data");
+            int port = PatchData.FreePort();
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://*:" + port + "/");
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    HttpListenerResponse response;
+                    try { response = listener.GetContext().Response; }
+                    catch (Exception) { return; }
+                    response.Headers["ETag"] = "\"" + PatchData.Md5(data) + "\"";
+                    response.OutputStream.Write(data, 0, data.Length);
+                    response.Close();
+                }
+            }) { IsBackground = true }.Start();
+            string target = Path.Combine(Path.GetTempPath(), "etag_" + Guid.NewGuid().ToString("N"), "p.zip");
+            try
+            {
+                var downloader = new Downloader();
+                Assert.Equal(PatchData.Md5(data), downloader.DownloadSingleFile(target, "http://127.0.0.1:" + port + "/p.zip"));
+                Assert.Equal(data, File.ReadAllBytes(target));
+                Assert.Equal(PatchData.Md5(data), downloader.GetRemoteMD5Hash("http://127.0.0.1:" + port + "/p.zip"));
+            }
+            finally
+            {
+                listener.Close();
+                Directory.Delete(Path.GetDirectoryName(target), true);
+            }
+        }
+
+        [Fact]
+        public void ACopyThatFailsIsReported()
+        {
+            string missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Assert.ThrowsAny<Exception>(() => PatchUtilities.safeCopyFile(missing, missing + "_copy"));
         }
     }
 }

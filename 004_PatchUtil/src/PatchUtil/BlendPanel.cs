@@ -90,7 +90,14 @@ namespace PatchUtil
         public int BlendInterval
         {
             get { return mBlendInterval; }
-            set { mBlendInterval = value; }
+            set
+            {
+                mBlendInterval = value;
+                if (mBlendTimer != null)
+                {
+                    mBlendTimer.Interval = value;
+                }
+            }
         }
 
         private Color mBorderColor = Color.Black;
@@ -140,8 +147,10 @@ namespace PatchUtil
         {
             if (mImg1 == null || mImg2 == null)
             {
-                e.Graphics.FillRectangle(new SolidBrush(BackColor), 
-                    new Rectangle(0, 0, Width, Height));
+                using (SolidBrush backBrush = new SolidBrush(BackColor))
+                {
+                    e.Graphics.FillRectangle(backBrush, new Rectangle(0, 0, Width, Height));
+                }
             }
             else if (mBlend == 1.0f)
             {
@@ -166,13 +175,15 @@ namespace PatchUtil
                             System.Drawing.Imaging.ColorMatrix clrMatrix = new System.Drawing.Imaging.ColorMatrix();
                             clrMatrix.Matrix33 = mBlend;
 
-                            System.Drawing.Imaging.ImageAttributes imgAttributes = new System.Drawing.Imaging.ImageAttributes();
-                            imgAttributes.SetColorMatrix(clrMatrix);
-                            e.Graphics.DrawImage(mImg2, destRect, 0, 0, mImg2.Width, mImg2.Height, GraphicsUnit.Pixel, imgAttributes);
+                            using (System.Drawing.Imaging.ImageAttributes imgAttributes = new System.Drawing.Imaging.ImageAttributes())
+                            {
+                                imgAttributes.SetColorMatrix(clrMatrix);
+                                e.Graphics.DrawImage(mImg2, destRect, 0, 0, mImg2.Width, mImg2.Height, GraphicsUnit.Pixel, imgAttributes);
 
-                            clrMatrix.Matrix33 = 1f - mBlend;
-                            imgAttributes.SetColorMatrix(clrMatrix);
-                            e.Graphics.DrawImage(mImg1, destRect, 0, 0, mImg1.Width, mImg1.Height, GraphicsUnit.Pixel, imgAttributes);
+                                clrMatrix.Matrix33 = 1f - mBlend;
+                                imgAttributes.SetColorMatrix(clrMatrix);
+                                e.Graphics.DrawImage(mImg1, destRect, 0, 0, mImg1.Width, mImg1.Height, GraphicsUnit.Pixel, imgAttributes);
+                            }
                             break;
                         }
                     case TransitionStyle.Slide:
@@ -181,7 +192,7 @@ namespace PatchUtil
                             RectangleF destRect1 = new RectangleF(0, 0, newWidth1, Height);
                             RectangleF destRect2 = new RectangleF(newWidth1, 0, Width - newWidth1, Height);
                             float cropSize1 = mImg1.Width * mBlend;
-                            RectangleF cropRect1 = new RectangleF(0, 0, cropSize1, mImg2.Height);
+                            RectangleF cropRect1 = new RectangleF(0, 0, mImg2.Width * mBlend, mImg2.Height);
                             RectangleF cropRect2 = new RectangleF(cropSize1, 0, mImg1.Width - cropSize1, mImg1.Height);
                             e.Graphics.DrawImage(mImg2, destRect1, cropRect1, GraphicsUnit.Pixel);
                             e.Graphics.DrawImage(mImg1, destRect2, cropRect2, GraphicsUnit.Pixel);
@@ -193,7 +204,7 @@ namespace PatchUtil
                             RectangleF destRect1 = new RectangleF(0, 0, newWidth1, Height);
                             RectangleF destRect2 = new RectangleF(newWidth1, 0, Width - newWidth1, Height);
                             float cropSize1 = mImg1.Width * mBlend;
-                            RectangleF cropRect1 = new RectangleF(0, 0, cropSize1, mImg2.Height);
+                            RectangleF cropRect1 = new RectangleF(0, 0, mImg2.Width * mBlend, mImg2.Height);
                             RectangleF cropRect2 = new RectangleF(cropSize1, 0, mImg1.Width - cropSize1, mImg1.Height);
                             e.Graphics.DrawImage(mImg2, destRect1, cropRect1, GraphicsUnit.Pixel);
                             e.Graphics.DrawImage(mImg1, destRect2, cropRect2, GraphicsUnit.Pixel);
@@ -212,29 +223,37 @@ namespace PatchUtil
                             }
 
                             Rectangle lastRect = new Rectangle(xPos, 0, fadeWidth, this.Height);
-                            System.Drawing.Drawing2D.LinearGradientBrush myBrush = new System.Drawing.Drawing2D.LinearGradientBrush(lastRect, av, darkColor,
-                                System.Drawing.Drawing2D.LinearGradientMode.Horizontal);
-
-                            e.Graphics.FillRectangle(myBrush, lastRect);
+                            using (System.Drawing.Drawing2D.LinearGradientBrush myBrush = new System.Drawing.Drawing2D.LinearGradientBrush(lastRect, av, darkColor,
+                                System.Drawing.Drawing2D.LinearGradientMode.Horizontal))
+                            {
+                                e.Graphics.FillRectangle(myBrush, lastRect);
+                            }
 
                             //and the second
                             Rectangle lastRect2 = new Rectangle((int)newWidth1, 0, fadeWidth, this.Height);
-                            System.Drawing.Drawing2D.LinearGradientBrush myBrush2 = new System.Drawing.Drawing2D.LinearGradientBrush(lastRect2, darkColor, av,
-                            System.Drawing.Drawing2D.LinearGradientMode.Horizontal);
-
-                            e.Graphics.FillRectangle(myBrush2, lastRect2);
+                            using (System.Drawing.Drawing2D.LinearGradientBrush myBrush2 = new System.Drawing.Drawing2D.LinearGradientBrush(lastRect2, darkColor, av,
+                            System.Drawing.Drawing2D.LinearGradientMode.Horizontal))
+                            {
+                                e.Graphics.FillRectangle(myBrush2, lastRect2);
+                            }
 
 
                             break;
                         }
                     default:
-                        e.Graphics.FillRectangle(new SolidBrush(BackColor), new Rectangle(0, 0, Width, Height));
+                        using (SolidBrush backBrush = new SolidBrush(BackColor))
+                        {
+                            e.Graphics.FillRectangle(backBrush, new Rectangle(0, 0, Width, Height));
+                        }
                         break;
                 }
             }
             //this draws the child controls
             base.OnPaint(e);
-            e.Graphics.DrawRectangle(new Pen(new SolidBrush(this.mBorderColor), this.mBorderWidth), e.ClipRectangle);
+            using (Pen borderPen = new Pen(this.mBorderColor, this.mBorderWidth))
+            {
+                e.Graphics.DrawRectangle(borderPen, this.ClientRectangle);
+            }
         }
 
         protected override void Dispose(bool disposing)
@@ -242,6 +261,10 @@ namespace PatchUtil
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing && (mBlendTimer != null))
+            {
+                mBlendTimer.Dispose();
             }
             base.Dispose(disposing);
         }

@@ -141,7 +141,7 @@ namespace PatchUtil
                 {
                     if (response.Headers.Keys[i] == "ETag")
                     {
-                        md5Tag = response.Headers[i].Substring(1, response.Headers[i].IndexOf(':') - 1);
+                        md5Tag = response.Headers[i].Trim('"').Split(':')[0];
                         foundMD5 = true;
                         break;
                     }
@@ -217,7 +217,7 @@ namespace PatchUtil
                     {
                         if (response.Headers.Keys[i] == "ETag")
                         {
-                            md5Tag = response.Headers[i].Substring(1, response.Headers[i].IndexOf(':') - 1);
+                            md5Tag = response.Headers[i].Trim('"').Split(':')[0];
                             foundMD5 = true;
                             break;
                         }
@@ -333,6 +333,8 @@ namespace PatchUtil
                         {
                             logLine("Not enough room on " + Path.GetPathRoot(sLocalDownloadTarget) + " drive!");
                             CustomTextBox.ShowBox("Not Enough Space!", "The drive containing your temp folder doesn't have enough space for the download.  Please restart the patcher and specify a new location for your temp folder, or free up space on your " + Path.GetPathRoot(sLocalDownloadTarget) + " drive.", "Ok");
+                            newFile.Close();
+                            stopDownloadTimer();
                             return "-1";
                         }
 
@@ -398,6 +400,8 @@ namespace PatchUtil
                 }
                 catch (System.Exception ex)
                 {
+                    newFile.Close();
+                    stopDownloadTimer();
                     logLine("Caught an unexpected error: " + ex.Message);
                     throw (ex);
                 }
@@ -420,6 +424,7 @@ namespace PatchUtil
 
         public string DownloadSingleFile_InChunks(string a_downloadTarget, string a_downloadUrl, bool bForRepair = false, bool bDeleteOriginal = false, long a_chunkSize = 200)
         {
+            resetEverything();
             long bytesReceived = 0;
             String md5Tag = "-1";
             m_bForRepair = bForRepair;
@@ -468,7 +473,7 @@ namespace PatchUtil
                     {
                         if (response.Headers.Keys[i] == "ETag")
                         {
-                            md5Tag = response.Headers[i].Substring(1, response.Headers[i].IndexOf(':') - 1);
+                            md5Tag = response.Headers[i].Trim('"').Split(':')[0];
                             foundMD5 = true;
                             break;
                         }
@@ -590,6 +595,8 @@ namespace PatchUtil
                         {
                             logLine("Not enough room on " + Path.GetPathRoot(sLocalDownloadTarget) + " drive!");
                             CustomTextBox.ShowBox("Not Enough Space!", "The drive containing your temp folder doesn't have enough space for the download.  Please restart the patcher and specify a new location for your temp folder, or free up space on your " + Path.GetPathRoot(sLocalDownloadTarget) + " drive.", "Ok");
+                            newFile.Close();
+                            stopDownloadTimer();
                             return "-1";
                         }
 
@@ -626,7 +633,7 @@ namespace PatchUtil
                             {
                                 if (response.Headers.Keys[j] == "ETag")
                                 {
-                                    newMD5 = response.Headers[j].Substring(1, response.Headers[j].IndexOf(':') - 1);
+                                    newMD5 = response.Headers[j].Trim('"').Split(':')[0];
                                     break;
                                 }
                             }
@@ -691,6 +698,8 @@ namespace PatchUtil
                 }
                 catch (System.Exception ex)
                 {
+                    newFile.Close();
+                    stopDownloadTimer();
                     logLine("Caught an unexpected error: " + ex.Message);
                     throw (ex);
                 }

@@ -61,6 +61,7 @@ namespace PatchUtil
                     CustomTextBox.ShowBox("Error", exception.Message, "Ok");
                     flag = true;
                 }
+                subkeyName.Close();
             }
             if (flag || a_bReset)
             {
@@ -86,8 +87,9 @@ namespace PatchUtil
                             }
                             if (!selectedPath.EndsWith(@"JALTEVOUpdate\"))
                             {
-                                str3 = selectedPath + @"JALTEVOUpdate\";
+                                selectedPath = selectedPath + @"JALTEVOUpdate\";
                             }
+                            str3 = selectedPath;
                         }
                         else
                         {
@@ -101,6 +103,7 @@ namespace PatchUtil
                     }
                     subkeyName = currentUser.CreateSubKey(name);
                     subkeyName.SetValue(str2, str3);
+                    subkeyName.Close();
                     if (!Directory.Exists(str3))
                     {
                         Directory.CreateDirectory(str3);
@@ -539,19 +542,21 @@ namespace PatchUtil
             a_fullPath = a_fullPath.Replace('\\', Path.DirectorySeparatorChar);
             a_baseDirPathToStrip = a_baseDirPathToStrip.Replace('\\', Path.DirectorySeparatorChar);
             string str2 = endPathWithSlash(a_baseDirPathToStrip);
-            if (str2.Contains(@"\\"))
+            string doubleSeparator = new string(Path.DirectorySeparatorChar, 2);
+            string separator = Path.DirectorySeparatorChar.ToString();
+            if (str2.Contains(doubleSeparator))
             {
-                str2 = str2.Replace(@"\\", @"\");
+                str2 = str2.Replace(doubleSeparator, separator);
             }
-            if (a_fullPath.Contains(@"\\"))
+            if (a_fullPath.Contains(doubleSeparator))
             {
-                a_fullPath = a_fullPath.Replace(@"\\", @"\");
+                a_fullPath = a_fullPath.Replace(doubleSeparator, separator);
             }
             if (!a_fullPath.StartsWith(str2))
             {
                 throw new Exception(string.Format("Invalid call to getRelPath() - '{0}' does not start with '{1}'", a_fullPath, a_baseDirPathToStrip));
             }
-            return a_fullPath.Substring(a_baseDirPathToStrip.Length);
+            return a_fullPath.Substring(str2.Length);
         }
 
         public static int getVersionFromFile(string a_baseDir, EPatchType a_patchType)
@@ -657,6 +662,10 @@ namespace PatchUtil
                     File.Copy(sourcePath, destPath, true);
                     File.SetAttributes(destPath, attributes);
                 }
+                else
+                {
+                    throw;
+                }
             }
         }
 
@@ -722,11 +731,16 @@ namespace PatchUtil
             }
             try
             {
-                using (new FileStream(fileName, FileMode.OpenOrCreate))
+                // A read-only file is opened for reading only; one that may not be written counts as locked.
+                using (new FileStream(fileName, FileMode.OpenOrCreate, info.IsReadOnly ? FileAccess.Read : FileAccess.ReadWrite))
                 {
                 }
             }
             catch (IOException)
+            {
+                return true;
+            }
+            catch (UnauthorizedAccessException)
             {
                 return true;
             }

@@ -25,7 +25,10 @@ namespace PatchUtil
         protected override void OnPaint(PaintEventArgs e)
         {
             Rectangle rect = new Rectangle(0, 0, base.Width, base.Height);
-            e.Graphics.DrawRectangle(new Pen(this.m_outlineColor, 2f), rect);
+            using (Pen outlinePen = new Pen(this.m_outlineColor, 2f))
+            {
+                e.Graphics.DrawRectangle(outlinePen, rect);
+            }
             Rectangle clip = new Rectangle(1, 1, base.Width - 2, base.Height - 2);
             Rectangle rectangle3 = clip;
             clip.Width = (int) (clip.Width * (((double) this.Value) / ((double) base.Maximum)));
@@ -66,19 +69,23 @@ namespace PatchUtil
             }
             if (this.Text_Left != "")
             {
-                StringFormat format = new StringFormat {
+                using (StringFormat format = new StringFormat {
                     Alignment = StringAlignment.Near,
                     LineAlignment = StringAlignment.Center
-                };
-                e.Graphics.DrawString(this.Text_Left, this.LabelFont_Left, Brushes.White, new PointF(0f, (float) ((this.Height / 2) + 1)), format);
+                })
+                {
+                    e.Graphics.DrawString(this.Text_Left, this.LabelFont_Left, Brushes.White, new PointF(0f, (float) ((this.Height / 2) + 1)), format);
+                }
             }
             if (this.Text_Right != "")
             {
-                StringFormat format2 = new StringFormat {
+                using (StringFormat format2 = new StringFormat {
                     Alignment = StringAlignment.Far,
                     LineAlignment = StringAlignment.Center
-                };
-                e.Graphics.DrawString(this.Text_Right, this.LabelFont_Right, Brushes.White, new PointF((float) base.Width, (float) ((base.Height / 2) + 1)), format2);
+                })
+                {
+                    e.Graphics.DrawString(this.Text_Right, this.LabelFont_Right, Brushes.White, new PointF((float) base.Width, (float) ((base.Height / 2) + 1)), format2);
+                }
             }
         }
 
