@@ -144,9 +144,10 @@ namespace SuiteTests
 
         /// <summary>
         /// Starts the repair tool as its Program does, turns on two-way consolidation in its
-        /// Options, scans, fixes, and returns what its text box showed after each step.
+        /// Options, scans, fixes (unless a_fix is false: then it waits for START SCAN to be enabled
+        /// again), and returns what its text box showed after each step.
         /// </summary>
-        public string[] RunRepairScanAndFix()
+        public string[] RunRepairScanAndFix(bool a_fix = true)
         {
             System.Windows.Forms.Form form = null;
             var ui = new Thread(() =>
@@ -178,11 +179,15 @@ namespace SuiteTests
             click("Options");
             optionsSet();
             click("START SCAN");
-            find(c => c.Text == "FIX ERRORS");
+            find(c => c.Text == (a_fix ? "FIX ERRORS" : "START SCAN"));
             string scanned = output();
-            click("FIX ERRORS");
-            find(c => c is System.Windows.Forms.Label && c.Text == "Done!");
-            string fixedText = output();
+            string fixedText = null;
+            if (a_fix)
+            {
+                click("FIX ERRORS");
+                find(c => c is System.Windows.Forms.Label && c.Text == "Done!");
+                fixedText = output();
+            }
             form.Invoke((System.Windows.Forms.MethodInvoker)delegate { form.Close(); });
             ui.Join(10000);
             return new[] { scanned, fixedText };

@@ -1,8 +1,11 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Ionic.Zip;
 using JALTEVORepairTool;
+using Microsoft.Win32;
+using PatchUtil;
 using Xunit;
 
 namespace SuiteTests
@@ -51,6 +54,48 @@ namespace SuiteTests
                     var inner = new MemoryStream();
                     pak["inner.txt"].Extract(inner);
                     Assert.Equal("new entry", System.Text.Encoding.UTF8.GetString(inner.ToArray()));
+                }
+            }
+        }
+
+        [Fact]
+        public void AScanWithoutTheServersListSaysSoAndCanBeStartedAgain()
+        {
+            using (var world = new PatchWorld())
+            {
+                string output = world.InSession(session => session.RunRepairScanAndFix(false))[0];
+                Assert.Contains("Could not obtain the remote file list", output);
+            }
+        }
+
+        [Fact]
+        public void StandaloneWithoutAnInstalledGameSaysSoAndDoesNotOpen()
+        {
+            // The key the tool looks for first, as RepairToolForm.cs names it, and its top key.
+            string source = File.ReadAllText(Path.Combine(TestSupport.OutDir, "..", "..", "..", "..", "..", "004_PatchUtil", "src", "JALTEVORepairTool", "RepairToolForm.cs"));
+            string installKey = Regex.Match(source, @"OpenSubKey\(""([^""]*Production)""\)").Groups[1].Value.Replace(@"\\", @"\");
+            string topKey = installKey.Substring(0, installKey.IndexOf('\\', "Software\\".Length));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(topKey));
+            using (new TempGame())
+            {
+                var asked = TestSupport.AnswerBox("Use Default");
+                PatchUtilities.checkTempDirectory(EPatchTarget.eProduction, true);
+                asked();
+                try
+                {
+                    // No install at all, then one whose key names no install location.
+                    for (int i = 0; i < 2; i++)
+                    {
+                        var answered = TestSupport.Answer<Form>("OK");
+                        var repair = new RepairToolForm(new[] { "standalone" });
+                        Assert.NotNull(answered());
+                        Assert.False(repair.isOkToRun);
+                        Registry.CurrentUser.CreateSubKey(installKey).Close();
+                    }
+                }
+                finally
+                {
+                    Registry.CurrentUser.DeleteSubKeyTree(topKey, false);
                 }
             }
         }

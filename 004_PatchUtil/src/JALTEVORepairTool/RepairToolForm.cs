@@ -127,6 +127,7 @@ namespace JALTEVORepairTool
             catch (Exception exce)
             {
                 System.Windows.Forms.MessageBox.Show("Fatal error!" + Environment.NewLine + Environment.NewLine + exce.Message);
+                return false;
             }
 
             
@@ -172,7 +173,14 @@ namespace JALTEVORepairTool
                 comboBox_PatchTarget.Items.Add("Stage");
             }
 
-            comboBox_PatchTarget.SelectedIndex = 0;
+            if (comboBox_PatchTarget.Items.Count > 0)
+            {
+                comboBox_PatchTarget.SelectedIndex = 0;
+            }
+            else
+            {
+                MessageBox.Show("Game was not found where it was expected to be.  It may have been moved or deleted.");
+            }
 
             //if only production is installed, hide selector
             if (bIsProdInstalled == true
@@ -240,6 +248,10 @@ namespace JALTEVORepairTool
                 root = (string)regPath.GetValue("INSTALL_LOCATION");
                 m_bin32Dir = root + "Bin32";
             }
+            if (regPath != null)
+            {
+                regPath.Close();
+            }
 
             bool bOutExceptions = bRegErr;
             if (bRegErr == true || m_bin32Dir.ToLower().EndsWith("bin32") == false
@@ -257,6 +269,7 @@ namespace JALTEVORepairTool
                 MessageBox.Show("Game was not found where it was expected to be.  It may have been moved or deleted.");
                 isOkToRun = false;
                 Close();
+                return;
             }
 
             m_rootGameDir = Path.GetFullPath(m_bin32Dir + "\\..\\");
@@ -283,6 +296,7 @@ namespace JALTEVORepairTool
             catch (Exception exce)
             {
                 System.Windows.Forms.MessageBox.Show("Fatal error!" + Environment.NewLine + Environment.NewLine + exce.Message);
+                return;
             }
 
 
@@ -535,7 +549,16 @@ namespace JALTEVORepairTool
         void generateAndCompareHashes()
         {
 
-            getRemoteHashList();
+            try
+            {
+                getRemoteHashList();
+            }
+            catch (WebException e)
+            {
+                appendOutput("Could not obtain the remote file list: " + e.Message);
+                setControlsEnabled(true, false);
+                return;
+            }
             if (m_bQuitRequested)
             {
                 setControlsEnabled(true,false);
@@ -625,9 +648,10 @@ namespace JALTEVORepairTool
                             setCurrentOp("Unzipping...");
                             try
                             {
-                                Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile(rootInfo.FullName);
-                                
-                                zip.ExtractAll(hashDir);
+                                using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile(rootInfo.FullName))
+                                {
+                                    zip.ExtractAll(hashDir);
+                                }
 
                                 DirectoryInfo hashDirInfo = new DirectoryInfo(hashDir);
                                 List<String> tempList = new List<string>();
@@ -651,6 +675,9 @@ namespace JALTEVORepairTool
                             {
                                 appendOutput("Caught an exception while processing that file (likely corrupted).  Marked for repair.");
                                 appendOutput(e.Message);
+                                // What was extracted before the failure is not the next pak's.
+                                if (Directory.Exists(hashDir))
+                                    Directory.Delete(hashDir, true);
 
                                 m_corruptedFileList.Add(relative);
                             }
