@@ -75,9 +75,14 @@ namespace SuiteTests
                 Assert.Equal(new[] { "One", "Two" }, items.Select(i => i.Headline));
                 Assert.Equal("first item", items[0].Description);
                 Assert.Equal("http://x/2", items[1].URL);
+
+                // Scaling the panel scales its frame with it, once.
+                var frame = panel.Controls[0];
+                var size = frame.Size;
+                panel.Scale(new System.Drawing.SizeF(2, 2));
+                Assert.Equal(new System.Drawing.Size(size.Width * 2, size.Height * 2), frame.Size);
             }
 
-            // The panel leaves its reader open, so the second feed goes to a file of its own.
             string noChannel = Path.GetTempFileName();
             File.WriteAllText(noChannel, "<rss><title>no channel</title></rss>");
             using (var panel = new RSSPanel { RssURL = noChannel })

@@ -86,29 +86,35 @@ namespace Patcher
 					// (row 14), 60/3 - 14 + 4 = 10. The rows start at Height/lines.Count and are
 					// not centred on the block as a whole.
 					float startY = Height / lines.Count - actualHeight + 4;
-					StringFormat format = new StringFormat();
-					format.Alignment = StringAlignment.Center;
-					format.LineAlignment = StringAlignment.Center;
-					ii = 0;
-					foreach(string line in lines)
+					using(StringFormat format = new StringFormat())
+					using(SolidBrush textBrush = new SolidBrush(this.ForeColor))
 					{
-						g.DrawString(line, Font, new SolidBrush(this.ForeColor),
-							new RectangleF(new PointF(15, startY + (ii * actualHeight)), new SizeF(maxWidth, actualHeight)), format);
-						ii++;
+						format.Alignment = StringAlignment.Center;
+						format.LineAlignment = StringAlignment.Center;
+						ii = 0;
+						foreach(string line in lines)
+						{
+							g.DrawString(line, Font, textBrush,
+								new RectangleF(new PointF(15, startY + (ii * actualHeight)), new SizeF(maxWidth, actualHeight)), format);
+							ii++;
+						}
 					}
 				}
 				else
 				{
 					// Center text in middle of button
-					StringFormat format = new StringFormat();
-					format.Alignment = StringAlignment.Center;
-					format.LineAlignment = StringAlignment.Center;
-					textStart.X = (int)(Width / 2 - realTextSize.Width / 2);
-					textStart.Y = (int)(Height / 2 - textSize.Height / 2);
+					using(StringFormat format = new StringFormat())
+					using(SolidBrush textBrush = new SolidBrush(this.ForeColor))
+					{
+						format.Alignment = StringAlignment.Center;
+						format.LineAlignment = StringAlignment.Center;
+						textStart.X = (int)(Width / 2 - realTextSize.Width / 2);
+						textStart.Y = (int)(Height / 2 - textSize.Height / 2);
 
-					// Draw button text with some padding
-					int fontSize = Font.Height / 6;
-					g.DrawString(m_text, Font, new SolidBrush(this.ForeColor), new RectangleF(new Point(15, fontSize), new Size(Width - 30, Height - fontSize)), format);
+						// Draw button text with some padding
+						int fontSize = Font.Height / 6;
+						g.DrawString(m_text, Font, textBrush, new RectangleF(new Point(15, fontSize), new Size(Width - 30, Height - fontSize)), format);
+					}
 				}
 			}
 			else // Horizontal Align - Center
@@ -118,7 +124,10 @@ namespace Patcher
 				textStart.Y = (int)(Height / 2 - realTextSize.Height / 2);
 
 				// Draw button text
-				g.DrawString(m_text, Font, new SolidBrush(this.ForeColor), textStart.X, textStart.Y);
+				using(SolidBrush textBrush = new SolidBrush(this.ForeColor))
+				{
+					g.DrawString(m_text, Font, textBrush, textStart.X, textStart.Y);
+				}
 
 				// Draw button icon
 				g.DrawImage(m_image, new Point(textStart.X + (int)(realTextSize.Width) + 5, Height / 2 - m_image.Height / 2));

@@ -88,6 +88,11 @@ namespace Patcher
                     m_thumbSize = visibleHeight;
                 }
 
+                // A value past the new maximum is brought back within it.
+                if (m_value > m_maximum)
+                {
+                    Value = m_maximum;
+                }
             }
         }
         [DefaultValue(false), Browsable(true), Category("Behavior"), Description("Minimum"), EditorBrowsable(EditorBrowsableState.Always)]
@@ -296,7 +301,10 @@ namespace Patcher
             Rectangle outlineRect = new Rectangle(new Point(0, 0), new Size(this.Width, this.Height));
             // A 2-pixel pen is centred on the edge, so only about half of it shows inside the
             // control.
-            e.Graphics.DrawRectangle(new Pen(new SolidBrush(m_outlineColor), 2.0f), outlineRect);
+            using (Pen outlinePen = new Pen(m_outlineColor, 2.0f))
+            {
+                e.Graphics.DrawRectangle(outlinePen, outlineRect);
+            }
 
             //now the scroll up button
             Rectangle scrollUpButton = new Rectangle(new Point(0, 0), new Size(this.Width, k_buttonHeight));
@@ -304,7 +312,10 @@ namespace Patcher
 
             //the thumb
             Rectangle thumb = new Rectangle(new Point(1, GetThumbPos()), new Size(this.Width - 2, m_thumbSize));
-            e.Graphics.FillRectangle(new SolidBrush(m_thumbColor), thumb);
+            using (SolidBrush thumbBrush = new SolidBrush(m_thumbColor))
+            {
+                e.Graphics.FillRectangle(thumbBrush, thumb);
+            }
 
             Rectangle scrollDownButton = new Rectangle(new Point(0, this.Height - k_buttonHeight), new Size(this.Width, k_buttonHeight));
             e.Graphics.DrawImage(m_buttonDownImage, scrollDownButton);

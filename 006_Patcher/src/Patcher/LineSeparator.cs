@@ -60,7 +60,10 @@ namespace Patcher
             Graphics g = e.Graphics;
             // Only the line is drawn and no background is painted. That is why
             // AllPaintingInWmPaint is set along with UserPaint.
-            g.DrawLine(new Pen(new SolidBrush(m_color), 1), new Point(0, 1), new Point(this.Width, 1)); 
+            using (Pen pen = new Pen(m_color, 1))
+            {
+                g.DrawLine(pen, new Point(0, 1), new Point(this.Width, 1));
+            }
         }
 
         protected override void Dispose(bool disposing)

@@ -179,9 +179,10 @@ namespace Patcher
 
 		private static void logCrash(Exception ex)
 		{
-			// ToFileTimeUtc gives a distinct file name per crash; the PatcherLogs folder must
-			// already exist or AppendText throws.
+			// ToFileTimeUtc gives a distinct file name per crash; the PatcherLogs folder is made
+			// if it is missing.
 			string path = Directory.GetCurrentDirectory() + "\\PatcherLogs\\" + "crashLog_" + DateTime.Now.ToFileTimeUtc() + ".txt";
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
 			StreamWriter sw = File.AppendText(path);
 			
 			sw.WriteLine("Caught an exception somewhere in the patcher.  Closing down...");

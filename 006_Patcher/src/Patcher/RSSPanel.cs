@@ -39,11 +39,10 @@ namespace Patcher
         private LineSeparator headerSeparator;
         private PictureBox pb_headerImage;
         /// <summary>
-        /// These lists are static, so every RSSPanel instance shares the same items and separators.
-        /// Nothing in this class clears them.
+        /// This panel's items and the separators between them. Nothing in this class clears them.
         /// </summary>
-        private static List<RSSFeedItem> m_rssItems = new List<RSSFeedItem>();
-        private static List<LineSeparator> m_lineSeparators = new List<LineSeparator>();
+        private List<RSSFeedItem> m_rssItems = new List<RSSFeedItem>();
+        private List<LineSeparator> m_lineSeparators = new List<LineSeparator>();
 
         //---------------------------------------------------------
         //---------------------------------------------------------
@@ -81,7 +80,7 @@ namespace Patcher
 
         private Thread m_loadingThread;
 
-        private static SizeF currentScaleFactor = new SizeF(1, 1);
+        private SizeF currentScaleFactor = new SizeF(1, 1);
 
         protected override void Dispose(bool disposing)
         {
@@ -236,7 +235,8 @@ namespace Patcher
             m_linePadding = (int)Math.Round(k_linePadding * currentScaleFactor.Height);
 
             // This flag is set at the end of the constructor. Scaling that happens during
-            // construction only updates the sizes and leaves framePanel alone.
+            // construction only updates the sizes; later it also sets the scroll range again.
+            // framePanel is scaled by the framework with the other child controls.
             if (m_bInitialized)
             {
                 adjustScaling();
@@ -245,7 +245,6 @@ namespace Patcher
 
         private void adjustScaling()
         {
-            framePanel.Scale(currentScaleFactor);
             adjustVScrollBar();
         }
 
@@ -315,13 +314,15 @@ namespace Patcher
             { 
  
                 // load stuff here
-                XmlTextReader reader = new XmlTextReader(m_rssUrl);
-                // With no resolver, external DTDs and entities referenced by the feed are not
-                // fetched.
-                reader.XmlResolver = null;
                 XmlDocument xml = new XmlDocument();
-                xml.XmlResolver = null;
-                xml.Load(reader);
+                using (XmlTextReader reader = new XmlTextReader(m_rssUrl))
+                {
+                    // With no resolver, external DTDs and entities referenced by the feed are not
+                    // fetched.
+                    reader.XmlResolver = null;
+                    xml.XmlResolver = null;
+                    xml.Load(reader);
+                }
                 for (int i = 0; i < xml.ChildNodes.Count; i++)
                 {
                     if (xml.ChildNodes[i].Name == "rss")
@@ -432,12 +433,18 @@ namespace Patcher
             // The outer border is inset 1 pixel and the inner border 5 pixels, giving two nested
             // frames.
             Rectangle outerRect = new Rectangle(1, 1, this.Width - 2, this.Height - 2);
-            e.Graphics.DrawRectangle(new Pen(new SolidBrush(m_primaryColor), 1), outerRect);
+            using (Pen outerPen = new Pen(m_primaryColor, 1))
+            {
+                e.Graphics.DrawRectangle(outerPen, outerRect);
+            }
 
             int inValue = 5;
             Rectangle innerRect = new Rectangle(inValue, inValue, this.Width - (inValue*2), this.Height - (inValue*2));
 
-            e.Graphics.DrawRectangle(new Pen(new SolidBrush(m_secondaryColor), 1), innerRect);
+            using (Pen innerPen = new Pen(m_secondaryColor, 1))
+            {
+                e.Graphics.DrawRectangle(innerPen, innerRect);
+            }
         }
 
         private void RSSPanel_Resize(object sender, EventArgs e)
