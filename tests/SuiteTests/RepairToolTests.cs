@@ -72,7 +72,7 @@ namespace SuiteTests
         public void StandaloneWithoutAnInstalledGameSaysSoAndDoesNotOpen()
         {
             // The key the tool looks for first, as RepairToolForm.cs names it, and its top key.
-            string source = File.ReadAllText(Path.Combine(TestSupport.OutDir, "..", "..", "..", "..", "..", "004_PatchUtil", "src", "JALTEVORepairTool", "RepairToolForm.cs"));
+            string source = File.ReadAllText(Path.Combine(TestSupport.OutDir, "..", "..", "..", "..", "..", "JALTEVORepairTool", "RepairToolForm.cs"));
             string installKey = Regex.Match(source, @"OpenSubKey\(""([^""]*Production)""\)").Groups[1].Value.Replace(@"\\", @"\");
             string topKey = installKey.Substring(0, installKey.IndexOf('\\', "Software\\".Length));
             Assert.Null(Registry.CurrentUser.OpenSubKey(topKey));

@@ -20,7 +20,7 @@ namespace SuiteTests
                 File.SetAttributes(Path.Combine(dir, "b.exe"), FileAttributes.ReadOnly);
                 File.WriteAllText(Path.Combine(dir, "b.exe__sentinel"), "new b");
                 // The game's launcher: the client stand-in under the name Sentinel.cs gives it, as stubs/start lays it out.
-                string source = File.ReadAllText(Path.Combine(TestSupport.OutDir, "..", "..", "..", "..", "..", "001_BootstrapSentinel", "src", "Sentinel.cs"));
+                string source = File.ReadAllText(Path.Combine(TestSupport.OutDir, "..", "..", "..", "..", "..", "BootstrapSentinel", "Sentinel.cs"));
                 string launcher = Regex.Match(source, @"launchTarget = .*""\\\\([^""]*)""").Groups[1].Value;
                 File.Copy(Path.Combine(TestSupport.OutDir, "JALTEVOClient.exe"), Path.Combine(dir, launcher));
 
