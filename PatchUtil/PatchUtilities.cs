@@ -25,45 +25,45 @@ namespace PatchUtil
 
         public static string checkTempDirectory(EPatchTarget patchTarget, bool a_bReset = false)
         {
-            string name = @"SOFTWARE\Piranha Games\MechWarrior Online\" + getPatchTargetString(patchTarget);
+            string keyName = @"SOFTWARE\Piranha Games\MechWarrior Online\" + getPatchTargetString(patchTarget);
             RegistryKey currentUser = Registry.CurrentUser;
-            string str2 = "TEMPFOLDER";
-            string str3 = "";
-            RegistryKey subkeyName = currentUser.OpenSubKey(name);
-            bool flag = false;
-            if (subkeyName == null)
+            string valueName = "TEMPFOLDER";
+            string tempFolder = "";
+            RegistryKey key = currentUser.OpenSubKey(keyName);
+            bool bAskForFolder = false;
+            if (key == null)
             {
-                flag = true;
+                bAskForFolder = true;
             }
             else
             {
                 try
                 {
-                    if (subkeyName.GetValue(str2) == null)
+                    if (key.GetValue(valueName) == null)
                     {
-                        flag = true;
+                        bAskForFolder = true;
                     }
                     else
                     {
-                        string str4 = (string) subkeyName.GetValue(str2);
-                        if (str4 == "")
+                        string storedFolder = (string) key.GetValue(valueName);
+                        if (storedFolder == "")
                         {
-                            flag = true;
+                            bAskForFolder = true;
                         }
                         else
                         {
-                            str3 = (string) subkeyName.GetValue(str2);
+                            tempFolder = (string) key.GetValue(valueName);
                         }
                     }
                 }
                 catch (Exception exception)
                 {
                     CustomTextBox.ShowBox("Error", exception.Message, "Ok");
-                    flag = true;
+                    bAskForFolder = true;
                 }
-                subkeyName.Close();
+                key.Close();
             }
-            if (flag || a_bReset)
+            if (bAskForFolder || a_bReset)
             {
                 try
                 {
@@ -71,16 +71,16 @@ namespace PatchUtil
                     string text = "In order to patch the game, the patcher must download files and do temporary work in the following folder:\n\n" + path + "\n\nWould you like to use this location or set a custom folder?\n(This value can be changed later within the patcher)";
                     if (CustomTextBox.ShowBox("Temp Patcher Folder", text, "Set Custom", "Use Default") == DialogResult.Yes)
                     {
-                        FolderBrowserDialog dialog3 = new FolderBrowserDialog {
+                        FolderBrowserDialog dialog = new FolderBrowserDialog {
                             ShowNewFolderButton = true
                         };
                         if (Directory.Exists(path))
                         {
-                            dialog3.SelectedPath = path;
+                            dialog.SelectedPath = path;
                         }
-                        if (dialog3.ShowDialog() == DialogResult.OK)
+                        if (dialog.ShowDialog() == DialogResult.OK)
                         {
-                            string selectedPath = dialog3.SelectedPath;
+                            string selectedPath = dialog.SelectedPath;
                             if (!selectedPath.EndsWith(@"\"))
                             {
                                 selectedPath = selectedPath + @"\";
@@ -89,36 +89,36 @@ namespace PatchUtil
                             {
                                 selectedPath = selectedPath + @"JALTEVOUpdate\";
                             }
-                            str3 = selectedPath;
+                            tempFolder = selectedPath;
                         }
                         else
                         {
                             CustomTextBox.ShowBox("Using default location.");
-                            str3 = path;
+                            tempFolder = path;
                         }
                     }
                     else
                     {
-                        str3 = path;
+                        tempFolder = path;
                     }
-                    subkeyName = currentUser.CreateSubKey(name);
-                    subkeyName.SetValue(str2, str3);
-                    subkeyName.Close();
-                    if (!Directory.Exists(str3))
+                    key = currentUser.CreateSubKey(keyName);
+                    key.SetValue(valueName, tempFolder);
+                    key.Close();
+                    if (!Directory.Exists(tempFolder))
                     {
-                        Directory.CreateDirectory(str3);
+                        Directory.CreateDirectory(tempFolder);
                     }
                 }
-                catch (Exception exception2)
+                catch (Exception exception)
                 {
-                    CustomTextBox.ShowBox("Error", exception2.Message, "Ok");
+                    CustomTextBox.ShowBox("Error", exception.Message, "Ok");
                 }
             }
-            if (str3.Contains(@"\\"))
+            if (tempFolder.Contains(@"\\"))
             {
-                str3 = str3.Replace(@"\\", @"\");
+                tempFolder = tempFolder.Replace(@"\\", @"\");
             }
-            return str3;
+            return tempFolder;
         }
 
         public static string CreateMD5Hash(string a_srcFilePath)
@@ -142,9 +142,9 @@ namespace PatchUtil
         {
             try
             {
-                foreach (DirectoryInfo info in a_diStartDir.GetDirectories())
+                foreach (DirectoryInfo subDir in a_diStartDir.GetDirectories())
                 {
-                    traverseDirRecursive(info, a_fileFunc, a_dirFunc);
+                    traverseDirRecursive(subDir, a_fileFunc, a_dirFunc);
                 }
                 if (a_dirFunc != null)
                 {
@@ -152,9 +152,9 @@ namespace PatchUtil
                 }
                 if (Directory.Exists(a_diStartDir.FullName) && (a_fileFunc != null))
                 {
-                    foreach (FileInfo info2 in a_diStartDir.GetFiles())
+                    foreach (FileInfo file in a_diStartDir.GetFiles())
                     {
-                        a_fileFunc(info2);
+                        a_fileFunc(file);
                     }
                 }
             }
@@ -162,9 +162,9 @@ namespace PatchUtil
             {
                 throw exception;
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                throw exception2;
+                throw exception;
             }
         }
 
@@ -187,24 +187,24 @@ namespace PatchUtil
                 }
                 else
                 {
-                    DirectoryInfo a_diStartDir = new DirectoryInfo(a_dirPath);
+                    DirectoryInfo startDir = new DirectoryInfo(a_dirPath);
                     try
                     {
-                        traverseDirRecursive(a_diStartDir, new TraversalFileOpFunc(PatchUtilities.safeDeleteFile), null);
+                        traverseDirRecursive(startDir, new TraversalFileOpFunc(PatchUtilities.safeDeleteFile), null);
                     }
                     catch (Exception exception)
                     {
                         throw new Exception(string.Format("Failed to empty dir {0} - {1}!", a_dirPath, exception.Message));
                     }
-                    foreach (DirectoryInfo directory in a_diStartDir.GetDirectories())
+                    foreach (DirectoryInfo directory in startDir.GetDirectories())
                     {
                         safeDeleteDir(directory);
                     }
                 }
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                throw exception2;
+                throw exception;
             }
         }
 
@@ -215,39 +215,39 @@ namespace PatchUtil
 
         public static unsafe Region getRegionFast(Bitmap bitmap, Color transparencyKey, int tolerance)
         {
-            GraphicsUnit pixel = GraphicsUnit.Pixel;
-            RectangleF bounds = bitmap.GetBounds(ref pixel);
+            GraphicsUnit unit = GraphicsUnit.Pixel;
+            RectangleF bounds = bitmap.GetBounds(ref unit);
             Rectangle rect = new Rectangle((int) bounds.Left, (int) bounds.Top, (int) bounds.Width, (int) bounds.Height);
-            int num = (int)bounds.Height;
-            int num2 = (int) bounds.Width;
+            int height = (int)bounds.Height;
+            int width = (int) bounds.Width;
             if (tolerance <= 0)
             {
                 tolerance = 1;
             }
             System.Drawing.Imaging.BitmapData bitmapdata = bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             IntPtr scan0 = bitmapdata.Scan0;
-            uint* numPtr = (uint *) scan0.ToPointer();
+            uint* pixel = (uint *) scan0.ToPointer();
             System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath();
-            for (int i = 0; i < num; i++)
+            for (int y = 0; y < height; y++)
             {
-                uint* numPtr2 = numPtr;
-                int num5 = 0;
-                while (num5 < num2)
+                uint* rowStart = pixel;
+                int x = 0;
+                while (x < width)
                 {
-                    if (!colorsMatch(numPtr, transparencyKey, tolerance))
+                    if (!colorsMatch(pixel, transparencyKey, tolerance))
                     {
-                        int x = num5;
-                        while ((num5 < num2) && !colorsMatch(numPtr, transparencyKey, tolerance))
+                        int runStart = x;
+                        while ((x < width) && !colorsMatch(pixel, transparencyKey, tolerance))
                         {
-                            num5++;
-                            numPtr++;
+                            x++;
+                            pixel++;
                         }
-                        path.AddRectangle(new Rectangle(x, i, num5 - x, 1));
+                        path.AddRectangle(new Rectangle(runStart, y, x - runStart, 1));
                     }
-                    num5++;
-                    numPtr++;
+                    x++;
+                    pixel++;
                 }
-                numPtr = (uint*) (((byte*) numPtr2) + bitmapdata.Stride);
+                pixel = (uint*) (((byte*) rowStart) + bitmapdata.Stride);
             }
             Region region = new Region(path);
             path.Dispose();
@@ -318,9 +318,9 @@ namespace PatchUtil
 
         public static string getPatchInventorySuffix(EPatchType a_patchType)
         {
-            string str = getPatchTypeString(a_patchType) + '/';
+            string typeDir = getPatchTypeString(a_patchType) + '/';
             string patchInventoryFileName = getPatchInventoryFileName(a_patchType);
-            return (str + patchInventoryFileName);
+            return (typeDir + patchInventoryFileName);
         }
 
         public static int getPatchInvEntryVersion(string a_patchInvEntry)
@@ -353,23 +353,23 @@ namespace PatchUtil
 
         public static string getPatchServerBaseUri(EPatchTarget patchTarget)
         {
-            string str = "http://patcher.example/patch/";
+            string baseUri = "http://patcher.example/patch/";
             switch (patchTarget)
             {
                 case EPatchTarget.eDevStage:
-                    return (str + "qa/");
+                    return (baseUri + "qa/");
 
                 case EPatchTarget.eProduction:
-                    return (str + "Production/");
+                    return (baseUri + "Production/");
 
                 case EPatchTarget.eLiveStage:
-                    return (str + "Live_Stage/");
+                    return (baseUri + "Live_Stage/");
 
                 case EPatchTarget.eStable:
-                    return (str + "Stable/");
+                    return (baseUri + "Stable/");
 
                 case EPatchTarget.ePublicTest:
-                    return (str + "PublicTest/");
+                    return (baseUri + "PublicTest/");
 
                 case EPatchTarget.eTestStage:
                     return "http://patcher-test.example/test/";
@@ -384,15 +384,15 @@ namespace PatchUtil
             {
                 return "";
             }
-            string path = "PatchTarget.dll";
-            string str3 = System.IO.Path.Combine(binDir.FullName, path);
-            if (!File.Exists(str3))
+            string dllName = "PatchTarget.dll";
+            string dllPath = System.IO.Path.Combine(binDir.FullName, dllName);
+            if (!File.Exists(dllPath))
             {
                 return "http://patcher.example/patch/Production/";
             }
             try
             {
-                Assembly assembly = Assembly.Load(File.ReadAllBytes(str3));
+                Assembly assembly = Assembly.Load(File.ReadAllBytes(dllPath));
                 Type type = assembly.GetType("PatchTarget.Target", true);
                 MethodInfo method = type.GetMethod("getTarget");
                 return (string) method.Invoke(null, null);
@@ -423,14 +423,14 @@ namespace PatchUtil
         /// </summary>
         public static string getPatchServerUriFromFile(EPatchType a_patchType, bool a_bFlag, string a_baseDir)
         {
-            string str = getPatchTypeString(a_patchType) + '/';
-            return (getPatchServerFromFile(a_baseDir) + str);
+            string typeDir = getPatchTypeString(a_patchType) + '/';
+            return (getPatchServerFromFile(a_baseDir) + typeDir);
         }
 
         public static string getPatchServerUriForType(EPatchType a_patchType, EPatchTarget patchTarget)
         {
-            string str = getPatchTypeString(a_patchType) + '/';
-            return (getPatchServerBaseUri(patchTarget) + str);
+            string typeDir = getPatchTypeString(a_patchType) + '/';
+            return (getPatchServerBaseUri(patchTarget) + typeDir);
         }
 
         public static string getPatchTargetString(EPatchTarget patchTarget)
@@ -460,24 +460,24 @@ namespace PatchUtil
 
         public static EPatchTarget getPatchTargetFromFile(string a_directory)
         {
-            EPatchTarget eProduction = EPatchTarget.eInvalidTarget;
+            EPatchTarget target = EPatchTarget.eInvalidTarget;
             try
             {
-                string path = "PatchTarget.dll";
-                string str2 = System.IO.Path.Combine(a_directory, path);
-                if (File.Exists(str2))
+                string dllName = "PatchTarget.dll";
+                string dllPath = System.IO.Path.Combine(a_directory, dllName);
+                if (File.Exists(dllPath))
                 {
-                    Assembly assembly = Assembly.Load(File.ReadAllBytes(str2));
+                    Assembly assembly = Assembly.Load(File.ReadAllBytes(dllPath));
                     Type type = assembly.GetType("PatchTarget.Target", true);
                     MethodInfo method = type.GetMethod("getTargetEnum");
                     return (EPatchTarget) method.Invoke(null, null);
                 }
-                eProduction = EPatchTarget.eProduction;
+                target = EPatchTarget.eProduction;
             }
             catch
             {
             }
-            return eProduction;
+            return target;
         }
 
         public static string getPatchTypeString(EPatchType patchType)
@@ -499,31 +499,30 @@ namespace PatchUtil
             {
                 return null;
             }
-            string str = a_curDir;
-            str = str.ToLower();
-            if (str.EndsWith("bootstrapper") || str.EndsWith(@"bootstrapper\"))
+            string lowerDir = a_curDir.ToLower();
+            if (lowerDir.EndsWith("bootstrapper") || lowerDir.EndsWith(@"bootstrapper\"))
             {
                 a_curDir = a_curDir + @"\..\";
             }
-            DirectoryInfo info = new DirectoryInfo(a_curDir);
-            if (((info.Name == "Bin64") || (info.Name == "bin64")) || ((info.Name == "Bin32") || (info.Name == "bin32")))
+            DirectoryInfo dir = new DirectoryInfo(a_curDir);
+            if (((dir.Name == "Bin64") || (dir.Name == "bin64")) || ((dir.Name == "Bin32") || (dir.Name == "bin32")))
             {
-                return info;
+                return dir;
             }
-            DirectoryInfo info2 = null;
-            foreach (DirectoryInfo info3 in info.GetDirectories())
+            DirectoryInfo binDir = null;
+            foreach (DirectoryInfo subDir in dir.GetDirectories())
             {
-                if ((info3.Name == "Bin32") || (info3.Name == "bin32"))
+                if ((subDir.Name == "Bin32") || (subDir.Name == "bin32"))
                 {
-                    info2 = info3;
+                    binDir = subDir;
                     break;
                 }
-                if ((info3.Name == "Bin64") || (info3.Name == "bin64"))
+                if ((subDir.Name == "Bin64") || (subDir.Name == "bin64"))
                 {
-                    info2 = info3;
+                    binDir = subDir;
                 }
             }
-            return info2;
+            return binDir;
         }
 
         public static string getRelDirPath(string a_fullDirPath, string a_baseDirPathToStrip)
@@ -541,22 +540,22 @@ namespace PatchUtil
             // that form. On Windows this changes nothing.
             a_fullPath = a_fullPath.Replace('\\', Path.DirectorySeparatorChar);
             a_baseDirPathToStrip = a_baseDirPathToStrip.Replace('\\', Path.DirectorySeparatorChar);
-            string str2 = endPathWithSlash(a_baseDirPathToStrip);
+            string baseDir = endPathWithSlash(a_baseDirPathToStrip);
             string doubleSeparator = new string(Path.DirectorySeparatorChar, 2);
             string separator = Path.DirectorySeparatorChar.ToString();
-            if (str2.Contains(doubleSeparator))
+            if (baseDir.Contains(doubleSeparator))
             {
-                str2 = str2.Replace(doubleSeparator, separator);
+                baseDir = baseDir.Replace(doubleSeparator, separator);
             }
             if (a_fullPath.Contains(doubleSeparator))
             {
                 a_fullPath = a_fullPath.Replace(doubleSeparator, separator);
             }
-            if (!a_fullPath.StartsWith(str2))
+            if (!a_fullPath.StartsWith(baseDir))
             {
                 throw new Exception(string.Format("Invalid call to getRelPath() - '{0}' does not start with '{1}'", a_fullPath, a_baseDirPathToStrip));
             }
-            return a_fullPath.Substring(str2.Length);
+            return a_fullPath.Substring(baseDir.Length);
         }
 
         public static int getVersionFromFile(string a_baseDir, EPatchType a_patchType)
@@ -567,24 +566,24 @@ namespace PatchUtil
                 return -1;
             }
             string versionDllName = getVersionDllName(a_patchType);
-            string str2 = System.IO.Path.Combine(binDir.FullName, versionDllName);
-            if (!File.Exists(str2))
+            string versionDllPath = System.IO.Path.Combine(binDir.FullName, versionDllName);
+            if (!File.Exists(versionDllPath))
             {
                 return -1;
             }
-            int num = -1;
+            int version = -1;
             try
             {
-                Assembly assembly = Assembly.Load(File.ReadAllBytes(str2));
+                Assembly assembly = Assembly.Load(File.ReadAllBytes(versionDllPath));
                 Type type = assembly.GetType("VersionDll.Version", true);
                 MethodInfo method = type.GetMethod("getVersion");
-                num = (int) method.Invoke(null, null);
+                version = (int) method.Invoke(null, null);
             }
             catch (Exception exception)
             {
                 throw exception;
             }
-            return num;
+            return version;
         }
 
         public static string getVersionDllName(EPatchType a_patchType)
@@ -646,8 +645,8 @@ namespace PatchUtil
             }
             catch (Exception exception)
             {
-                int hRForException = Marshal.GetHRForException(exception);
-                if (hRForException == -2147024784)
+                int hr = Marshal.GetHRForException(exception);
+                if (hr == -2147024784)
                 {
                     string pathRoot = Path.GetPathRoot(destPath);
                     throw new InsufficialDiskSpaceException("Insufficient disk space on " + pathRoot, exception);
@@ -682,11 +681,11 @@ namespace PatchUtil
             }
             catch
             {
-                foreach (string str in Directory.GetFiles(dirPath, "*", SearchOption.AllDirectories))
+                foreach (string file in Directory.GetFiles(dirPath, "*", SearchOption.AllDirectories))
                 {
-                    if ((File.GetAttributes(str) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
+                    if ((File.GetAttributes(file) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
                     {
-                        File.SetAttributes(str, File.GetAttributes(str) & ~FileAttributes.ReadOnly);
+                        File.SetAttributes(file, File.GetAttributes(file) & ~FileAttributes.ReadOnly);
                     }
                 }
                 Directory.Delete(dirPath, true);
@@ -780,7 +779,7 @@ namespace PatchUtil
             byte g = (byte) (pixelPtr[0] >> 8);
             byte b = (byte) pixelPtr[0];
             Color color2 = Color.FromArgb(a, r, g, b);
-            return (((Math.Abs((int) (color1.A - color2.A)) <= tolerance) && (Math.Abs((int) (color1.R - color2.R)) <= tolerance)) && ((Math.Abs((int) (color1.G - color2.G)) <= tolerance) && (Math.Abs((int) (color1.B - color2.B)) <= tolerance)));
+            return (((Math.Abs(color1.A - color2.A) <= tolerance) && (Math.Abs(color1.R - color2.R) <= tolerance)) && ((Math.Abs(color1.G - color2.G) <= tolerance) && (Math.Abs(color1.B - color2.B) <= tolerance)));
         }
 
         public delegate void TraversalDirOpFunc(DirectoryInfo a_curDir);
