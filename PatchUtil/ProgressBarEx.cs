@@ -29,42 +29,42 @@ namespace PatchUtil
             {
                 e.Graphics.DrawRectangle(outlinePen, rect);
             }
-            Rectangle clip = new Rectangle(1, 1, base.Width - 2, base.Height - 2);
-            Rectangle rectangle3 = clip;
-            clip.Width = (int) (clip.Width * (((double) this.Value) / ((double) base.Maximum)));
-            rectangle3.Width -= clip.Width;
-            rectangle3.X = clip.Width + 1;
-            if ((clip.Width > 0) && (clip.Height > 0))
+            Rectangle fillRect = new Rectangle(1, 1, base.Width - 2, base.Height - 2);
+            Rectangle trackRect = fillRect;
+            fillRect.Width = (int) (fillRect.Width * ((double) this.Value / base.Maximum));
+            trackRect.Width -= fillRect.Width;
+            trackRect.X = fillRect.Width + 1;
+            if ((fillRect.Width > 0) && (fillRect.Height > 0))
             {
-                int num = (int) Math.Floor((double) (((double) clip.Width) / ((double) this.m_fillImage.Width)));
-                int num2 = num * this.m_fillImage.Width;
-                int num3 = clip.Width - num2;
-                for (int i = 0; i < num; i++)
+                int fillTiles = (int) Math.Floor((double) fillRect.Width / this.m_fillImage.Width);
+                int fillTilesWidth = fillTiles * this.m_fillImage.Width;
+                int fillRest = fillRect.Width - fillTilesWidth;
+                for (int i = 0; i < fillTiles; i++)
                 {
-                    Rectangle rectangle4 = new Rectangle(new Point(clip.X + (i * this.m_fillImage.Width), clip.Y), new Size(this.m_fillImage.Width, clip.Height));
-                    e.Graphics.DrawImageUnscaledAndClipped(this.m_fillImage, rectangle4);
+                    Rectangle tileRect = new Rectangle(new Point(fillRect.X + (i * this.m_fillImage.Width), fillRect.Y), new Size(this.m_fillImage.Width, fillRect.Height));
+                    e.Graphics.DrawImageUnscaledAndClipped(this.m_fillImage, tileRect);
                 }
-                if (num3 > 0)
+                if (fillRest > 0)
                 {
-                    Rectangle rectangle5 = new Rectangle(new Point(clip.X + (num * this.m_fillImage.Width), clip.Y), new Size(num3, clip.Height));
-                    e.Graphics.DrawImageUnscaledAndClipped(this.m_fillImage, rectangle5);
+                    Rectangle restRect = new Rectangle(new Point(fillRect.X + (fillTiles * this.m_fillImage.Width), fillRect.Y), new Size(fillRest, fillRect.Height));
+                    e.Graphics.DrawImageUnscaledAndClipped(this.m_fillImage, restRect);
                 }
             }
-            if ((rectangle3.Width > 0) && (rectangle3.Height > 0))
+            if ((trackRect.Width > 0) && (trackRect.Height > 0))
             {
-                int num4 = (int) Math.Floor((double) (((double) rectangle3.Width) / ((double) this.m_trackImage.Width)));
-                int num5 = num4 * this.m_trackImage.Width;
-                int num6 = rectangle3.Width - num5;
-                for (int j = num4 - 1; j >= 0; j--)
+                int trackTiles = (int) Math.Floor((double) trackRect.Width / this.m_trackImage.Width);
+                int trackTilesWidth = trackTiles * this.m_trackImage.Width;
+                int trackRest = trackRect.Width - trackTilesWidth;
+                for (int j = trackTiles - 1; j >= 0; j--)
                 {
-                    Rectangle rectangle6 = new Rectangle(new Point((rectangle3.X + num6) + (j * this.m_trackImage.Width), rectangle3.Y), new Size(this.m_trackImage.Width, rectangle3.Height));
-                    e.Graphics.DrawImageUnscaledAndClipped(this.m_trackImage, rectangle6);
+                    Rectangle tileRect = new Rectangle(new Point((trackRect.X + trackRest) + (j * this.m_trackImage.Width), trackRect.Y), new Size(this.m_trackImage.Width, trackRect.Height));
+                    e.Graphics.DrawImageUnscaledAndClipped(this.m_trackImage, tileRect);
                 }
-                if (num6 > 0)
+                if (trackRest > 0)
                 {
-                    Rectangle rectangle8 = new Rectangle(new Point(rectangle3.X, rectangle3.Y), new Size(num6, rectangle3.Height));
-                    Rectangle srcRect = new Rectangle(new Point(this.m_trackImage.Width - num6, 0), new Size(num6, rectangle3.Height));
-                    e.Graphics.DrawImage(this.m_trackImage, rectangle8, srcRect, GraphicsUnit.Pixel);
+                    Rectangle restRect = new Rectangle(new Point(trackRect.X, trackRect.Y), new Size(trackRest, trackRect.Height));
+                    Rectangle srcRect = new Rectangle(new Point(this.m_trackImage.Width - trackRest, 0), new Size(trackRest, trackRect.Height));
+                    e.Graphics.DrawImage(this.m_trackImage, restRect, srcRect, GraphicsUnit.Pixel);
                 }
             }
             if (this.Text_Left != "")
@@ -74,17 +74,17 @@ namespace PatchUtil
                     LineAlignment = StringAlignment.Center
                 })
                 {
-                    e.Graphics.DrawString(this.Text_Left, this.LabelFont_Left, Brushes.White, new PointF(0f, (float) ((this.Height / 2) + 1)), format);
+                    e.Graphics.DrawString(this.Text_Left, this.LabelFont_Left, Brushes.White, new PointF(0f, (this.Height / 2) + 1), format);
                 }
             }
             if (this.Text_Right != "")
             {
-                using (StringFormat format2 = new StringFormat {
+                using (StringFormat format = new StringFormat {
                     Alignment = StringAlignment.Far,
                     LineAlignment = StringAlignment.Center
                 })
                 {
-                    e.Graphics.DrawString(this.Text_Right, this.LabelFont_Right, Brushes.White, new PointF((float) base.Width, (float) ((base.Height / 2) + 1)), format2);
+                    e.Graphics.DrawString(this.Text_Right, this.LabelFont_Right, Brushes.White, new PointF(base.Width, (base.Height / 2) + 1), format);
                 }
             }
         }
