@@ -103,7 +103,6 @@ namespace BootstrapSentinel
         protected static bool IsFileLocked(string fileName)
         {
             FileInfo file = new FileInfo(fileName);
-            FileStream stream = null;
 
             if (!file.Exists)
             {
@@ -119,13 +118,6 @@ namespace BootstrapSentinel
             catch
             {
                 return true;
-            }
-            finally
-            {
-                if (stream != null)
-                {
-                    stream.Close();
-                }
             }
             return false;
         }

@@ -127,15 +127,13 @@ namespace PatchUtil
             HttpRequestCachePolicy noCacheNoStore = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
             HttpWebRequest.DefaultCachePolicy = noCacheNoStore;
 
-            HttpWebRequest reqFTP = (HttpWebRequest)WebRequest.Create(a_downloadUrl);
-            reqFTP.CachePolicy = noCacheNoStore;
-            reqFTP.KeepAlive = false;
-            HttpRequestCachePolicy noCacheNoStore1 = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
-            reqFTP.CachePolicy = noCacheNoStore1;
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(a_downloadUrl);
+            request.CachePolicy = noCacheNoStore;
+            request.KeepAlive = false;
 
             bool foundMD5 = false;
 
-            using (HttpWebResponse response = (HttpWebResponse)reqFTP.GetResponse())
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             {
                 for (int i = 0; i < response.Headers.Count; i++)
                 {
