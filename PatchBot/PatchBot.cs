@@ -1119,21 +1119,14 @@ namespace PatchBot
             else
                 totalComponent = 50.0f;
 
-            float percent = (float)((float)a_fBytesReceived / (float)a_fBytesTotal) * 100;
+            float percent = a_fBytesReceived / a_fBytesTotal * 100;
             float mb = (a_fBytesReceived / 1024.0f / 1024.0f);
-
-            float total = (a_fBytesTotal / 1024.0f / 1024.0f);
 
             setMainProgress(
                     totalComponent * (percent / 100.0f));
             progressChanged(EProgressType.eProgressSub, percent);
 
             DateTime now = System.DateTime.Now;
-
-            var timeDiff = now - m_timeAtLastDownloadUpdate;
-
-            var timeinMS = timeDiff.TotalMilliseconds;
-            double MBPerSecond = (mb - m_mbReceivedAtLastUpdate) / ((double)timeinMS / 1000);
 
             downloadProgressChanged(a_fBytesReceived, a_fBytesTotal);
 
@@ -1149,21 +1142,14 @@ namespace PatchBot
             else
                 totalComponent = 50.0f;
 
-            float percent = (float)((float)a_fBytesReceived / (float)a_fBytesTotal) * 100;
+            float percent = a_fBytesReceived / a_fBytesTotal * 100;
             float mb = (a_fBytesReceived / 1024.0f / 1024.0f);
-
-            float total = (a_fBytesTotal / 1024.0f / 1024.0f);
 
             setMainProgress(
                     totalComponent * (percent / 100.0f));
             progressChanged(EProgressType.eProgressSub, percent);
 
             DateTime now = System.DateTime.Now;
-
-            var timeDiff = now - m_timeAtLastDownloadUpdate;
-
-            var timeinMS = timeDiff.TotalMilliseconds;
-            double MBPerSecond = (mb - m_mbReceivedAtLastUpdate) / ((double)timeinMS / 1000);
 
             downloadProgressChanged_Full(a_fBytesReceived, a_fBytesTotal, sRemaining);
 
@@ -1290,9 +1276,9 @@ namespace PatchBot
 
                 createPakPatchTempStage();
 
-                string fileListString = getBin32Folder().Replace("Bin32\\", "");
+                string gameRootDir = getBin32Folder().Replace("Bin32\\", "");
                 string relBasePakPath = a_basePakPath.Replace("__new", "");
-                string relDirPath = PatchUtilities.getRelDirPath(Path.GetDirectoryName(relBasePakPath), fileListString);
+                string relDirPath = PatchUtilities.getRelDirPath(Path.GetDirectoryName(relBasePakPath), gameRootDir);
                 relDirPath += Path.GetFileName(relBasePakPath);
                 m_curBasePakName = relDirPath;
 
@@ -1664,9 +1650,9 @@ namespace PatchBot
 
             var request = new WebClient();
             request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.BypassCache);
-            string inventory = request.DownloadString(statusPath);
+            string status = request.DownloadString(statusPath);
 
-            if (inventory.Contains("locked"))
+            if (status.Contains("locked"))
                 return true;
 
             return false;
@@ -1987,9 +1973,9 @@ namespace PatchBot
             {
                 return;
             }
-            int entriesExtracted = a_eventArgs.EntriesSaved;
+            int entriesSaved = a_eventArgs.EntriesSaved;
             int entriesTotal = a_eventArgs.EntriesTotal;
-            int ctrlUpdate = Convert.ToInt32(((float)entriesExtracted / (float)entriesTotal) * 100);
+            int ctrlUpdate = Convert.ToInt32(((float)entriesSaved / (float)entriesTotal) * 100);
             progressChanged(EProgressType.eProgressSub, ctrlUpdate);
         }
 
