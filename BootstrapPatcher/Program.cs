@@ -20,11 +20,11 @@ namespace BootstrapPatcher
         [STAThread]
         static void Main()
         {
-            bool flag;
+            bool createdNew;
             //Prevent the user from running the bootstrap patcher multiple times concurrently
-            Mutex mutex = new Mutex(true, "295f2d1885f5b45b682f3b4914a2b2d6", out flag);
-            // flag is false when another process already owns the named mutex, so this copy exits.
-            if (!flag)
+            Mutex mutex = new Mutex(true, "295f2d1885f5b45b682f3b4914a2b2d6", out createdNew);
+            // createdNew is false when another process already owns the named mutex, so this copy exits.
+            if (!createdNew)
             {
                 CustomTextBox.ShowBox("Error", "You already have an instance of the bootstrap patcher running!", "Ok");
                 return;
@@ -78,11 +78,11 @@ namespace BootstrapPatcher
             {
                 //Check to see if a game window titled "MechWarrior Online" exists
                 //if so, do not launch.
-                IntPtr hwndMW051 = IntPtr.Zero;
+                IntPtr hwndGame = IntPtr.Zero;
                 // Matches on both window class and exact title; a window with a different title is
                 // not detected.
-                hwndMW051 = FindWindow("CryENGINE", "MechWarrior Online");
-                if (hwndMW051 != IntPtr.Zero)
+                hwndGame = FindWindow("CryENGINE", "MechWarrior Online");
+                if (hwndGame != IntPtr.Zero)
                 {
                     return true;
                 }

@@ -511,10 +511,10 @@ namespace JALTEVORepairTool
             String serverUrl = PatchUtilities.getPatchServerFromFile(m_bin32Dir);
             serverUrl += "locked_status.txt";
 
-            String resullt = new WebClient() { CachePolicy = new RequestCachePolicy(RequestCacheLevel.BypassCache) }.DownloadString(serverUrl);
+            String result = new WebClient() { CachePolicy = new RequestCachePolicy(RequestCacheLevel.BypassCache) }.DownloadString(serverUrl);
 
             //looking for word 'locked' within the file
-            if (resullt.Contains("locked"))
+            if (result.Contains("locked"))
                 return true;
 
             return false;

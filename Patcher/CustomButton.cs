@@ -130,7 +130,7 @@ namespace Patcher
 				}
 
 				// Draw button icon
-				g.DrawImage(m_image, new Point(textStart.X + (int)(realTextSize.Width) + 5, Height / 2 - m_image.Height / 2));
+				g.DrawImage(m_image, new Point(textStart.X + (int)(realTextSize.Width) + kImagePadding, Height / 2 - m_image.Height / 2));
 			}
 		}
 

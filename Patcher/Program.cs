@@ -75,8 +75,8 @@ namespace Patcher
 			{
 				// The single-instance mutex name comes from the assembly's GuidAttribute;
 				// GetValue(0) throws if the attribute is absent.
-				String coMutex = ((GuidAttribute)Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(GuidAttribute), false).GetValue(0)).Value.ToString();
-				string appGuidGlobal = string.Format("Global\\{{{0}}}", coMutex);
+				String appGuid = ((GuidAttribute)Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(GuidAttribute), false).GetValue(0)).Value.ToString();
+				string appGuidGlobal = string.Format("Global\\{{{0}}}", appGuid);
 				using (System.Threading.Mutex exclusivityMutex = new Mutex(false, appGuidGlobal))
 				{
 					// Give everyone authorization...
@@ -115,12 +115,12 @@ namespace Patcher
 							// Start the app
 							try
 							{
-								bool _resetPats = false;
-								bool _faultypatchno = false;
+								bool bResetTempFolder = false;
+								bool bFaultyPatchNo = false;
 
 								Application.EnableVisualStyles();
 								Application.SetCompatibleTextRenderingDefault(false);
-								m_patcherUI = new GamePatcherForm(_resetPats, _faultypatchno);
+								m_patcherUI = new GamePatcherForm(bResetTempFolder, bFaultyPatchNo);
 
 								// Application.Run is skipped when the form reports it cannot
 								// start, and Main then just falls through and releases the mutex.

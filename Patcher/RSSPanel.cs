@@ -20,10 +20,10 @@ namespace Patcher
         private const int k_itemRightPadding = 24;
         private const int k_linePadding = 6;
 
-        private static int m_ItemGap = 10;
-        private static int m_ScrollPadding = 20;
-        private static int m_itemRightPadding = 24;
-        private static int m_linePadding = 6;
+        private static int m_ItemGap = k_ItemGap;
+        private static int m_ScrollPadding = k_ScrollPadding;
+        private static int m_itemRightPadding = k_itemRightPadding;
+        private static int m_linePadding = k_linePadding;
         private static bool m_bInitialized = false;
 
         private System.ComponentModel.IContainer components;

@@ -60,7 +60,7 @@ namespace PatchUtil
             this.TOSRichTextBox.TabIndex = 15;
             this.TOSRichTextBox.Text = "";
             this.TOSRichTextBox.LinkClicked += new System.Windows.Forms.LinkClickedEventHandler(this.TOSRichTextBox_LinkClicked);
-            this.TOSRichTextBox.VScroll += new System.EventHandler(this.richTextBox1_VScroll);
+            this.TOSRichTextBox.VScroll += new System.EventHandler(this.TOSRichTextBox_VScroll);
             // 
             // panel2
             // 

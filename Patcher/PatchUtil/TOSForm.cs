@@ -17,7 +17,7 @@ namespace PatchUtil
         /// Works out how far the box is scrolled and enables Accept only when the view reaches the
         /// very end.
         /// </summary>
-        void richTextBox1_VScroll(object sender, EventArgs e)
+        void TOSRichTextBox_VScroll(object sender, EventArgs e)
         {
             // Get the text start position
             Point nTextStartPos = TOSRichTextBox.GetPositionFromCharIndex(0);
