@@ -85,8 +85,8 @@ namespace JALTEVORepairTool
             }
 
             //set window title
-            Assembly e = Assembly.GetExecutingAssembly();
-            FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(e.Location);
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(assembly.Location);
             String ver = myFileVersionInfo.FileVersion;
             this.Text = "JALTEVO Repair Tool v" + ver;
 
@@ -660,8 +660,8 @@ namespace JALTEVORepairTool
                                     String niceFileName = hashInfo.FullName.Replace(Path.DirectorySeparatorChar, '\\').Replace(hashDir.Replace(Path.DirectorySeparatorChar, '\\'), "");
                                     setCurrentOp(niceFileName);
                                     String md5 = PatchUtilities.CreateMD5Hash(hashInfo.FullName).ToLower();
-                                    String temp1 = local + "|+|" + niceFileName + "|-|" + md5;
-                                    tempList.Add(temp1.ToLower());
+                                    String hashEntry = local + "|+|" + niceFileName + "|-|" + md5;
+                                    tempList.Add(hashEntry.ToLower());
                                 }
                                 tempList.Sort();
                                 foreach (String tempString in tempList)
@@ -685,8 +685,8 @@ namespace JALTEVORepairTool
                         else
                         {
                             String md5 = PatchUtilities.CreateMD5Hash(rootInfo.FullName);
-                            String temp1 = local + "|-|" + md5;
-                            m_localHashList.Add(temp1.ToLower());
+                            String hashEntry = local + "|-|" + md5;
+                            m_localHashList.Add(hashEntry.ToLower());
                         }
                     }
                 }

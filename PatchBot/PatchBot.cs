@@ -661,11 +661,11 @@ namespace PatchBot
                     case EPatchOp.eDeleteFile:
                     case EPatchOp.eDeleteDir:
                         //  make sure the patched file exists and that it's not corrupt
-                        string fn;
+                        string hashFile;
                         if(fileToPatchList[0] != "")
                         {
-                            fn = Path.Combine(a_curPatchFile.DirectoryName, strippedPatchName) + PatchUtilities.getHashFileExt();
-                            string fileHash = File.ReadAllText(fn);
+                            hashFile = Path.Combine(a_curPatchFile.DirectoryName, strippedPatchName) + PatchUtilities.getHashFileExt();
+                            string fileHash = File.ReadAllText(hashFile);
                             string newFileHash = PatchUtilities.CreateMD5Hash(fileToPatchList[0]);
                             if (fileHash != newFileHash)
                             {
@@ -832,9 +832,9 @@ namespace PatchBot
                 }
                 else
                 {
-                    string a_relDirPath = PatchUtilities.getRelDirPath(a_curPatchFile.DirectoryName, getPatchFilesDir());
+                    string relDirPath = PatchUtilities.getRelDirPath(a_curPatchFile.DirectoryName, getPatchFilesDir());
                     string strippedPatchName = PatchUtilities.stripPatchFileExt(a_curPatchFile.Name);
-                    m_mismatchedFiles.Add(a_relDirPath + strippedPatchName);
+                    m_mismatchedFiles.Add(relDirPath + strippedPatchName);
                     PatchBot.log(a_curPatchFile.Name + " has been added to the repair list.", EStatusType.eStatusMain, EStatus.eStatusNone);
                 }
             }

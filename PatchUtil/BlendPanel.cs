@@ -212,7 +212,7 @@ namespace PatchUtil
                             int fadeWidth = 50;
 
                             Color darkColor = Color.FromArgb(255, 30, 30, 30);
-                            Color av = Color.FromArgb(0, 0, 0, 0);
+                            Color transparent = Color.FromArgb(0, 0, 0, 0);
 
                             //draw the first fade
                             int xPos = (int)newWidth1 - fadeWidth;
@@ -223,7 +223,7 @@ namespace PatchUtil
                             }
 
                             Rectangle lastRect = new Rectangle(xPos, 0, fadeWidth, this.Height);
-                            using (System.Drawing.Drawing2D.LinearGradientBrush myBrush = new System.Drawing.Drawing2D.LinearGradientBrush(lastRect, av, darkColor,
+                            using (System.Drawing.Drawing2D.LinearGradientBrush myBrush = new System.Drawing.Drawing2D.LinearGradientBrush(lastRect, transparent, darkColor,
                                 System.Drawing.Drawing2D.LinearGradientMode.Horizontal))
                             {
                                 e.Graphics.FillRectangle(myBrush, lastRect);
@@ -231,7 +231,7 @@ namespace PatchUtil
 
                             //and the second
                             Rectangle lastRect2 = new Rectangle((int)newWidth1, 0, fadeWidth, this.Height);
-                            using (System.Drawing.Drawing2D.LinearGradientBrush myBrush2 = new System.Drawing.Drawing2D.LinearGradientBrush(lastRect2, darkColor, av,
+                            using (System.Drawing.Drawing2D.LinearGradientBrush myBrush2 = new System.Drawing.Drawing2D.LinearGradientBrush(lastRect2, darkColor, transparent,
                             System.Drawing.Drawing2D.LinearGradientMode.Horizontal))
                             {
                                 e.Graphics.FillRectangle(myBrush2, lastRect2);

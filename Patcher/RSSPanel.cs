@@ -414,7 +414,7 @@ namespace Patcher
                 LineSeparator midLine = new LineSeparator(this.Width - m_itemRightPadding - (m_linePadding * 2), Color.FromArgb(35, 150, 241));
                 // The separator sits 6 unscaled pixels above the item's top, inside the gap. For
                 // the third item in the example that is y = 134.
-                midLine.Location = new Point(m_linePadding, (heightWithGap * m_rssItems.Count) - 6);
+                midLine.Location = new Point(m_linePadding, (heightWithGap * m_rssItems.Count) - k_linePadding);
                 midLine.LineColor = m_secondaryColor;
                 midLine.BringToFront();
                 innerFeedPanel.Controls.Add(midLine);

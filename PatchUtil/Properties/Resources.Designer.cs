@@ -34,8 +34,8 @@ namespace PatchUtil.Properties
         {
             get
             {
-                object obj2 = ResourceManager.GetObject("Omicron", resourceCulture);
-                return (Bitmap) obj2;
+                object obj = ResourceManager.GetObject("Omicron", resourceCulture);
+                return (Bitmap) obj;
             }
         }
 
@@ -43,8 +43,8 @@ namespace PatchUtil.Properties
         {
             get
             {
-                object obj2 = ResourceManager.GetObject("PatcherTitleBarLeftCorner", resourceCulture);
-                return (Bitmap) obj2;
+                object obj = ResourceManager.GetObject("PatcherTitleBarLeftCorner", resourceCulture);
+                return (Bitmap) obj;
             }
         }
 
@@ -52,8 +52,8 @@ namespace PatchUtil.Properties
         {
             get
             {
-                object obj2 = ResourceManager.GetObject("PatcherTitleBarRightCorner", resourceCulture);
-                return (Bitmap) obj2;
+                object obj = ResourceManager.GetObject("PatcherTitleBarRightCorner", resourceCulture);
+                return (Bitmap) obj;
             }
         }
 
