@@ -1128,6 +1128,11 @@ namespace PatchBot
 
             DateTime now = System.DateTime.Now;
 
+            var timeDiff = now - m_timeAtLastDownloadUpdate;
+
+            var timeinMS = timeDiff.TotalMilliseconds;
+            double MBPerSecond = (mb - m_mbReceivedAtLastUpdate) / ((double)timeinMS / 1000);
+
             downloadProgressChanged(a_fBytesReceived, a_fBytesTotal);
 
             m_timeAtLastDownloadUpdate = now;
@@ -1150,6 +1155,11 @@ namespace PatchBot
             progressChanged(EProgressType.eProgressSub, percent);
 
             DateTime now = System.DateTime.Now;
+
+            var timeDiff = now - m_timeAtLastDownloadUpdate;
+
+            var timeinMS = timeDiff.TotalMilliseconds;
+            double MBPerSecond = (mb - m_mbReceivedAtLastUpdate) / ((double)timeinMS / 1000);
 
             downloadProgressChanged_Full(a_fBytesReceived, a_fBytesTotal, sRemaining);
 
