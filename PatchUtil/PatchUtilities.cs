@@ -52,7 +52,7 @@ namespace PatchUtil
                         }
                         else
                         {
-                            tempFolder = (string) key.GetValue(valueName);
+                            tempFolder = storedFolder;
                         }
                     }
                 }
